@@ -1,0 +1,457 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Data;
+using System.Data.Common;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Torvoza.Core;
+
+
+namespace Torvoza.Fgs.DAL
+{
+    public partial class Stock
+    {
+        /// <summary>
+        /// 出货单条码店铺库存包含明细
+        /// </summary>
+        public static DataSet ExportStockBarCodeDetail(DataSet dsData, string userNo, string customerId)
+        {
+            DataSet result = null;
+
+            StringBuilder sqlBuilder = new StringBuilder();
+            List<string> selectFields = new List<string>();
+            // Maps a lower-cased requested column name to the SQL text used against the all-data
+            // temp table. Only names present here reach the query, and unknown names are silently
+            // dropped.
+            Dictionary<string, string> dictFiedls = new Dictionary<string, string>();
+
+            foreach (DataRow dr in dsData.Tables["OutItem"].Rows)
+            {
+                // Only the first column of each OutItem row is read. It is lower-cased so it
+                // matches the keys below whatever its case.
+                string field = DataConvert.ToString(dr[0]).ToLower();
+                selectFields.Add(field);
+            }
+
+            dictFiedls.Add("goods_no", "Goods_No");
+            dictFiedls.Add("goods_name", "Goods_Name");
+            dictFiedls.Add("colorid", "ColorID");
+            dictFiedls.Add("color", "Color");
+            dictFiedls.Add("colorgroup", "ColorGroup");
+            dictFiedls.Add("sizeindex", "SizeIndex");
+            dictFiedls.Add("size", "Size");
+            dictFiedls.Add("long", "Long");
+            dictFiedls.Add("unitprice", "UnitPrice");
+            dictFiedls.Add("dpprice2", "DpPrice2");
+            dictFiedls.Add("dpprice3", "DpPrice3");
+            dictFiedls.Add("dpprice4", "DpPrice4");
+            dictFiedls.Add("dpprice5", "DpPrice5");
+            dictFiedls.Add("dpprice6", "DpPrice6");
+            dictFiedls.Add("dpprice7", "DpPrice7");
+            dictFiedls.Add("dpprice8", "DpPrice8");
+            dictFiedls.Add("dpprice9", "DpPrice9");
+            dictFiedls.Add("dpprice10", "DpPrice10");
+            dictFiedls.Add("dpprice11", "DpPrice11");
+            dictFiedls.Add("dpprice12", "DpPrice12");
+            dictFiedls.Add("brand", "Brand");
+            dictFiedls.Add("category", "Category");
+            dictFiedls.Add("range", "Range");
+            // Year is bracketed because it is also a SQL function name. Each value is pasted
+            // directly into the final SELECT and GROUP BY.
+            dictFiedls.Add("year", "[Year]");
+            dictFiedls.Add("season", "Season");
+            dictFiedls.Add("pattern", "Pattern");
+            dictFiedls.Add("item", "Item");
+            dictFiedls.Add("sex", "Sex");
+            dictFiedls.Add("unit", "Unit");
+            dictFiedls.Add("producingarea", "ProducingArea");
+            dictFiedls.Add("executestandard", "Executestandard");
+            dictFiedls.Add("material", "Material");
+            dictFiedls.Add("material1", "Material1");
+            dictFiedls.Add("material2", "Material2");
+            dictFiedls.Add("material3", "Material3");
+            dictFiedls.Add("insidematerial", "InsideMaterial");
+            dictFiedls.Add("fillmaterial", "FillMaterial");
+            dictFiedls.Add("newold", "NewOld");
+            dictFiedls.Add("supply_no", "Supply_No");
+            dictFiedls.Add("supply_abv", "Supply_Abv");
+            dictFiedls.Add("helpremember", "HelpRemember");
+            dictFiedls.Add("reserve1", "Reserve1");
+            dictFiedls.Add("reserve2", "Reserve2");
+            dictFiedls.Add("reserve3", "Reserve3");
+            dictFiedls.Add("reserve4", "Reserve4");
+            dictFiedls.Add("authorisation", "Authorisation");
+            dictFiedls.Add("goodsremark", "GoodsRemark");
+            dictFiedls.Add("manufacturer", "Manufacturer");
+            dictFiedls.Add("qiprice", "QiPrice");
+            dictFiedls.Add("buprice", "BuPrice");
+            dictFiedls.Add("puprice", "PuPrice");
+            dictFiedls.Add("maiprice", "MaiPrice");
+            dictFiedls.Add("toplife", "Toplife");
+            dictFiedls.Add("shoeflower", "ShoeFlower");
+            dictFiedls.Add("textlelabel", "TextleLabel");
+            dictFiedls.Add("pack", "Pack");
+            dictFiedls.Add("block", "Block");
+            dictFiedls.Add("machiningtechnics", "MachiningTechnics");
+            dictFiedls.Add("heel", "Heel");
+            dictFiedls.Add("heelhigh", "HeelHigh");
+            dictFiedls.Add("canisterhigh", "CanisterHigh");
+            dictFiedls.Add("category2", "Category2");
+            dictFiedls.Add("returncycle", "ReturnCycle");
+            dictFiedls.Add("backcycle", "BackCycle");
+            dictFiedls.Add("definition1", "Definition1");
+            dictFiedls.Add("definition2", "Definition2");
+            dictFiedls.Add("definition3", "Definition3");
+            dictFiedls.Add("definition4", "Definition4");
+            dictFiedls.Add("definition5", "Definition5");
+            dictFiedls.Add("definition6", "Definition6");
+            dictFiedls.Add("definition7", "Definition7");
+            dictFiedls.Add("definition8", "Definition8");
+            // picture1 maps to Picture1, but the all-data table copies G.Picture under its own
+            // name, so asking for picture1 refers to a column that table does not hold.
+            dictFiedls.Add("picture1", "Picture1");
+            dictFiedls.Add("picture2", "Picture2");
+            dictFiedls.Add("picture3", "Picture3");
+            dictFiedls.Add("goodsdate", "GoodsDate");
+            dictFiedls.Add("estimateddeliverydate", "EstimatedDeliveryDate");
+            dictFiedls.Add("designer", "Designer");
+            dictFiedls.Add("property", "Property");
+            dictFiedls.Add("xingzhi", "XingZhi");
+            dictFiedls.Add("dppart", "DpPart");
+            dictFiedls.Add("safecategory", "SafeCategory");
+            dictFiedls.Add("customerdpprice", "CustomerDpPrice");
+            dictFiedls.Add("customerunitprice", "CustomerUnitPrice");
+            dictFiedls.Add("barcode", "Barcode");
+            // This is the only value that is an expression rather than a column name. The "SUM("
+            // check below relies on that text to keep it out of GROUP BY.
+            dictFiedls.Add("quantity", "SUM(Quantity) As Quantity");
+            dictFiedls.Add("sizetypeid", "SizeTypeID");
+            dictFiedls.Add("sizetype", "SizeType");
+            dictFiedls.Add("size_class", "size_class");
+
+            int sizeMaxCount = Generic.GetMaxSizeCount();
+            Database db = DatabaseService.NewDatabase();
+            // All temp tables are made and read on this one open connection, so every step must
+            // stay inside this using block.
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+
+                string stockTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dsData.Tables["Stock"]);
+
+                string barcodeTable = Generic.GetTempTableName();
+                sqlBuilder.Length = 0;
+                // MAX picks one barcode when several exist for the same goods, colour, length and
+                // size. This keeps the later LEFT JOIN from multiplying stock rows.
+                sqlBuilder.AppendLine(" SELECT A.Goods_No, A.ColorID, A.Long, A.Size, MAX(B.Barcode) As Barcode");
+                sqlBuilder.AppendLine(" INTO " + barcodeTable);
+                sqlBuilder.AppendLine(" FROM [" + stockTable + "] A ");
+                sqlBuilder.AppendLine("      INNER JOIN [Barcode] B ON A.Goods_No = B.Goods_No");
+                sqlBuilder.AppendLine("        AND A.ColorID = B.ColorID AND A.Long = B.Long AND A.Size = B.Size");
+                sqlBuilder.AppendLine(" GROUP BY A.Goods_No, A.ColorID, A.Long, A.Size");
+                DbCommand cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
+                cmd.Connection = conn;
+                cmd.ExecuteNonQuery();
+
+                string allDataTable = Generic.GetTempTableName();
+                sqlBuilder.Length = 0;
+                sqlBuilder.AppendLine(" SELECT A.Goods_No, G.Goods_Name, A.ColorID, GC.Color, GS.DisplayIndex As SizeIndex,");
+                sqlBuilder.AppendLine("        A.Size, A.Long, G.UnitPrice, G.DpPrice2, G.DpPrice3, G.DpPrice4, G.DpPrice5,");
+                sqlBuilder.AppendLine("        G.DpPrice6, G.DpPrice7, G.DpPrice8, G.DpPrice9, G.DpPrice10, G.DpPrice11, G.DpPrice12,");
+                sqlBuilder.AppendLine("        G.Brand, G.Category, G.Range, G.[Year], G.Season, G.Pattern, G.Item, G.Sex, G.Unit, ");
+                sqlBuilder.AppendLine("        G.ProducingArea, G.Executestandard, G.Material, G.Material1, G.Material2, G.Material3,");
+                sqlBuilder.AppendLine("        G.InsideMaterial, G.FillMaterial, G.NewOld, G.Supply_No, S.Supply_Abv, ");
+                sqlBuilder.AppendLine("        G.HelpRemember, G.Reserve1, G.Reserve2, G.Reserve3, G.Reserve4, G.Authorisation,");
+                sqlBuilder.AppendLine("        G.GoodsRemark, G.Manufacturer, G.QiPrice, G.BuPrice, G.PuPrice, G.MaiPrice,");
+                sqlBuilder.AppendLine("        GD.WoodPattern, GD.Leather, GD.LeatherName, GD.Inwardly, GD.OuterBottom, GD.Undersole, GD.Halfsole, ");
+                sqlBuilder.AppendLine("        GD.Toplife, GD.ShoeFlower, GD.TextleLabel, GD.Pack, GD.Block, GD.MachiningTechnics, GD.Heel, ");
+                sqlBuilder.AppendLine("        GD.HeelHigh, GD.CanisterHigh, G.Category2, G.ReturnCycle, G.BackCycle, ");
+                sqlBuilder.AppendLine("        G.Definition1, G.Definition2, G.Definition3, G.Definition4, G.Definition5, G.Definition6,");
+                sqlBuilder.AppendLine("        G.Definition7, G.Definition8, G.Picture, G.Picture2, G.Picture3, G.GoodsDate, ");
+                sqlBuilder.AppendLine("        G.EstimatedDeliveryDate, G.Designer, G.Property, G.XingZhi, G.DpPart, G.SafeCategory,");
+                // Both customer prices start at 0. They are filled only by the updates below, and
+                // goods with no matching price keep 0.
+                sqlBuilder.AppendLine("        CAST(0 AS Numeric(18,2)) As CustomerDpPrice, CAST(0 AS Numeric(18,2)) As CustomerUnitPrice,");
+                sqlBuilder.AppendLine("        BR.Barcode, SUM(A.Quantity) As Quantity, G.SizeTypeID, DST.SizeType");
+                sqlBuilder.AppendLine("        , g.Size_class,dc.ColorGroup");
+                sqlBuilder.AppendLine(" INTO " + allDataTable);
+                sqlBuilder.AppendLine(" FROM [" + stockTable + "] A");
+                sqlBuilder.AppendLine("      LEFT JOIN Goods G ON A.Goods_No = G.Goods_No");
+                sqlBuilder.AppendLine("      LEFT JOIN Supply S ON G.Supply_No = S.Supply_No");
+                sqlBuilder.AppendLine("      LEFT JOIN vGoodsColor GC ON A.Goods_No = GC.Goods_No AND A.ColorID = GC.ColorID");
+                sqlBuilder.AppendLine("      LEFT JOIN DictColor DC ON DC.ColorID = GC.ColorID");
+                sqlBuilder.AppendLine("      LEFT JOIN GoodsMadeDescription GD ON A.Goods_No = GD.Goods_No AND A.ColorID = GD.ColorID");
+                sqlBuilder.AppendLine("      LEFT JOIN vGoodsSize GS ON A.Goods_No = GS.Goods_No AND A.Size = GS.Size");
+                sqlBuilder.AppendLine("      LEFT JOIN DictSizeType DST ON G.SizeTypeID = DST.SizeTypeID AND GS.FieldName = DST.FieldName");
+                sqlBuilder.AppendLine("      LEFT JOIN [" + barcodeTable + "] BR ON A.Goods_No = BR.Goods_No AND A.ColorID = BR.ColorID ");
+                sqlBuilder.AppendLine("                                 AND A.Long = BR.Long AND A.Size = BR.Size");
+                // Rows with zero or null quantity are dropped before grouping, so goods with no
+                // stock never appear in the export.
+                sqlBuilder.AppendLine(" WHERE ISNULL(A.Quantity,0) != 0 ");
+                sqlBuilder.AppendLine(" GROUP BY ");
+                sqlBuilder.AppendLine("        A.Goods_No, G.Goods_Name, A.ColorID, GC.Color, GS.DisplayIndex,");
+                sqlBuilder.AppendLine("        A.Size, A.Long, G.UnitPrice, G.DpPrice2, G.DpPrice3, G.DpPrice4, G.DpPrice5,");
+                sqlBuilder.AppendLine("        G.DpPrice6, G.DpPrice7, G.DpPrice8, G.DpPrice9, G.DpPrice10, G.DpPrice11, G.DpPrice12,");
+                sqlBuilder.AppendLine("        G.Brand, G.Category, G.Range, G.[Year], G.Season, G.Pattern, G.Item, G.Sex, G.Unit, ");
+                sqlBuilder.AppendLine("        G.ProducingArea, G.Executestandard, G.Material, G.Material1, G.Material2, G.Material3,");
+                sqlBuilder.AppendLine("        G.InsideMaterial, G.FillMaterial, G.NewOld, G.Supply_No, S.Supply_Abv, ");
+                sqlBuilder.AppendLine("        G.HelpRemember, G.Reserve1, G.Reserve2, G.Reserve3, G.Reserve4, G.Authorisation,");
+                sqlBuilder.AppendLine("        G.GoodsRemark, G.Manufacturer, G.QiPrice, G.BuPrice, G.PuPrice, G.MaiPrice,");
+                sqlBuilder.AppendLine("        GD.WoodPattern, GD.Leather, GD.LeatherName, GD.Inwardly, GD.OuterBottom, GD.Undersole, GD.Halfsole, ");
+                sqlBuilder.AppendLine("        GD.Toplife, GD.ShoeFlower, GD.TextleLabel, GD.Pack, GD.Block, GD.MachiningTechnics, GD.Heel, ");
+                sqlBuilder.AppendLine("        GD.HeelHigh, GD.CanisterHigh, G.Category2, G.ReturnCycle, G.BackCycle, ");
+                sqlBuilder.AppendLine("        G.Definition1, G.Definition2, G.Definition3, G.Definition4, G.Definition5, G.Definition6,");
+                sqlBuilder.AppendLine("        G.Definition7, G.Definition8, G.Picture, G.Picture2, G.Picture3, G.GoodsDate, ");
+                sqlBuilder.AppendLine("        G.EstimatedDeliveryDate, G.Designer, G.Property, G.XingZhi, G.DpPart, G.SafeCategory, ");
+                sqlBuilder.AppendLine("        BR.Barcode, G.SizeTypeID, DST.SizeType");
+                sqlBuilder.AppendLine("        , g.Size_class,dc.ColorGroup");
+                cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
+                cmd.Connection = conn;
+                cmd.ExecuteNonQuery();
+
+                sqlBuilder.Length = 0;
+                // This runs even when customerId is empty. In that case the parameter matches no
+                // customer and CustomerUnitPrice stays 0.
+                sqlBuilder.AppendLine(" UPDATE A SET CustomerUnitPrice = ISNULL(B.DpPriceByRetail,0)");
+                sqlBuilder.AppendLine(" FROM [" + allDataTable + "] A");
+                sqlBuilder.AppendLine("      INNER JOIN vGoodsDpPrice B ON A.Goods_No = B.Goods_No");
+                sqlBuilder.AppendLine(" WHERE B.Customer_ID = @Customer_ID");
+                cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
+                db.AddInParameter(cmd, "Customer_ID", DbType.AnsiString, customerId);
+                cmd.Connection = conn;
+                cmd.ExecuteNonQuery();
+
+                string customerGoodsPriceTable = string.Empty;
+                // The customer price-list lookup is skipped without a customer, so CustomerDpPrice
+                // stays 0.
+                if (!String.IsNullOrEmpty(customerId))
+                {
+                    string goodsIdTable = Generic.GetTempTableName();
+                    // DISTINCT gives the price routine one row per goods number, even though stock
+                    // has many rows per goods.
+                    string getGoodsId = string.Format("SELECT DISTINCT Goods_No INTO [{0}] FROM [{1}]", goodsIdTable, stockTable);
+                    cmd = db.GetSqlStringCommand(getGoodsId);
+                    cmd.Connection = conn;
+                    cmd.ExecuteNonQuery();
+
+                    customerGoodsPriceTable = Price.GetPriceTableByRetail(db, conn, null, customerId, goodsIdTable);
+                    sqlBuilder.Length = 0;
+                    sqlBuilder.AppendLine(" UPDATE A SET CustomerDpPrice = ISNULL(B.UnitPrice,0)");
+                    sqlBuilder.AppendLine(" FROM [" + allDataTable + "] A");
+                    sqlBuilder.AppendLine("      INNER JOIN [" + customerGoodsPriceTable + "] B ON A.Goods_No = B.Goods_No");
+                    cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
+                    cmd.Connection = conn;
+                    cmd.ExecuteNonQuery();
+                }
+
+
+                StringBuilder fieldBuilder = new StringBuilder();
+                StringBuilder groupFieldBuilder = new StringBuilder();
+
+                fieldBuilder.Length = 0;
+                groupFieldBuilder.Length = 0;
+                foreach (string field in selectFields)
+                {
+                    if (dictFiedls.ContainsKey(field))
+                    {
+                        fieldBuilder.AppendFormat(", {0}", dictFiedls[field]);
+                        // Aggregate expressions are kept out of the GROUP BY. Only "quantity" maps
+                        // to one, so choosing quantity sums the stock over whatever other columns
+                        // were picked.
+                        if (!dictFiedls[field].ToUpper().Contains("SUM("))
+                        {
+                            groupFieldBuilder.AppendFormat(", {0}", dictFiedls[field]);
+                        }
+                    }
+                }
+
+
+                // Substring(1) strips the leading ", " comma left by the loop. It throws
+                // ArgumentOutOfRangeException when no entry in OutItem matches a key in
+                // dictFiedls, so at least one known column must be requested.
+                string fieldStr = fieldBuilder.ToString().Substring(1);
+                // The GROUP BY holds every chosen column except the SUM one. If only "quantity" is
+                // chosen, groupFieldBuilder stays empty and Substring(1) throws.
+                string groupStr = string.Format(" GROUP BY {0}", groupFieldBuilder.ToString().Substring(1));
+
+                sqlBuilder.Length = 0;
+                sqlBuilder.AppendLine(" SELECT " + fieldStr);
+                sqlBuilder.AppendLine(" FROM [" + allDataTable + "]");
+                sqlBuilder.AppendLine(groupStr);
+
+                cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
+                cmd.Connection = conn;
+                // ExecuteDataSet is given a command whose Connection is the open one, so it reads
+                // the temp tables created on this connection.
+                result = db.ExecuteDataSet(cmd);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Builds per-size stock for the shops the user may see (RightCust) and the given or
+        /// brand-permitted goods (RightBrand). It returns rows with quantity at least 1 and a
+        /// Select flag that starts false.
+        /// </summary>
+        public static DataSet GetCustomerStockForBarcodeExport(string userNo, DataSet dsGoods,DataSet dsCustomer, string customerId)
+        {            
+            // Upper bound for the size columns S1..Sn that are unpivoted in step 3.
+            int sizeMaxCount = Generic.GetMaxSizeCount();
+
+            string priceFieldName = Price.GetDpPriceFieldName(customerId);
+
+            // Every statement below runs on this single open connection, so the temp tables made
+            // in each step stay visible to the later ones.
+            Database db = DatabaseService.NewDatabase(true);
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                DbCommand cmd;
+                #region STEP1:创建临时表
+                string sqlString;
+                string backTable=Core.DatabaseService.NewTempTableName();
+                sqlString = string.Format(@"CREATE TABLE [{0}](
+                        SizeIndex INT,Customer_Id VARCHAR(50),
+                        Goods_No VARCHAR(50),ColorID VARCHAR(50),
+                        Long VARCHAR(50),[Size] VARCHAR(50),
+                        Quantity INT
+                    )", backTable);
+                cmd = db.GetSqlStringCommand(sqlString);
+                cmd.Connection = conn;
+                cmd.ExecuteNonQuery();
+
+                string customerTable=Core.DatabaseService.NewTempTableName();
+                #endregion
+
+                #region STEP2:提取店铺
+                string tempTable=string.Empty;
+                // With a shop list supplied, only listed shops that are not shut out and are
+                // allowed for the user are kept. '全部' in RightCust grants all shops.
+                if (dsCustomer != null && dsCustomer.Tables.Count > 0)
+                {
+                    tempTable=Core.DatabaseService.NewTempTableName();
+                    string sqlTmpTable =Core.DatabaseService.DataTableToSqlTmpTable(db, conn, dsCustomer.Tables[0]);
+                    sqlString = string.Format(@"SELECT a.Customer_Id INTO [{0}]
+                        FROM {2} a Left Join Customer b On a.Customer_Id = b.Customer_Id
+                        WHERE (ShutOut IS NULL OR ShutOut=0)
+                            AND EXISTS(SELECT 0 FROM {1} WHERE UserNo=@UserNo AND (Customer_Id='全部' OR Customer_Id=a.Customer_Id))
+                    ", tempTable, "RightCust", sqlTmpTable);
+                    cmd = db.GetSqlStringCommand(sqlString);
+                    cmd.Connection = conn;
+                    db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
+                    cmd.ExecuteNonQuery();
+                }
+                else
+                {
+                    tempTable = Core.DatabaseService.NewTempTableName();
+                    string sqlTempTable = string.Format(@"SELECT Customer_Id INTO [{0}]
+                        FROM Customer 
+                        WHERE (ShutOut IS NULL OR ShutOut=0)
+                            AND EXISTS(SELECT 0 FROM {1} WHERE UserNo=@UserNo AND (Customer_Id='全部' OR Customer_Id=Customer.Customer_Id))
+                    ", tempTable, "RightCust");
+                    cmd = db.GetSqlStringCommand(sqlTempTable);
+                    cmd.Connection = conn;
+                    db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
+                    cmd.ExecuteNonQuery();
+                }
+                #endregion
+
+                #region STEP3:拷贝款号列表
+                string dataTable;
+                if (dsGoods != null && dsGoods.Tables.Count > 0)
+                {
+                    // The first column is renamed in place on the caller's DataTable, so the
+                    // caller sees the rename. Later SQL joins on Goods_No.
+                    dsGoods.Tables[0].Columns[0].ColumnName = "Goods_No";
+                    dataTable=Core.DatabaseService.DataTableToSqlTmpTable(db, conn, dsGoods.Tables[0]);
+                }
+                else
+                {
+                    dataTable = Core.DatabaseService.NewTempTableName();
+                    string sqlDataTable = string.Format(@"SELECT Goods_No INTO [{0}]
+                        FROM Goods 
+                        WHERE (ShutOut IS NULL OR ShutOut=0)
+                            AND EXISTS(SELECT 0 FROM RightBrand WHERE UserNo=@UserNo AND (Brand='全部' OR Brand=Goods.Brand))
+                    ", dataTable);
+                    cmd = db.GetSqlStringCommand(sqlDataTable);
+                    cmd.Connection = conn;
+                    db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
+                    cmd.ExecuteNonQuery();
+                }
+                #endregion
+
+                #region STEP3: 从尺码明细抽取
+                // The result replaces tempTable. From here tempTable names the recalculated stock
+                // table, with per-size columns S1..Sn, rather than the shop list.
+                tempTable = ReCalcStockByCustomer(db, conn, tempTable, string.Empty, dataTable, string.Empty,
+                      DateTime.MinValue, DateTime.Today.Date);
+                // Turns the wide row of size columns S1..Sn into one row per size. For example,
+                // with i = 3 it reads column S3 and joins DictSize on FieldName 'S3' to get the
+                // size label. Sizes with no DictSize entry for the goods' size class are dropped
+                // by the inner join.
+                sqlString = @"INSERT INTO [{0}](SizeIndex,Customer_Id,Goods_No,ColorID,Long,[Size],Quantity)
+                            SELECT {1},a.Customer_Id,a.Goods_No,a.ColorID,a.Long,s.[Size],S{1}
+                            FROM [{2}] a
+                                INNER JOIN Goods g ON a.Goods_No=g.Goods_No
+                                INNER JOIN DictSize s ON g.Size_Class=s.Size_Class AND s.FieldName='S{1}'                            
+                    ";
+                // One INSERT runs per size position. sizeMaxCount must cover the highest S column
+                // or those sizes are lost.
+                for (int i = 1; i <= sizeMaxCount; i++)
+                {
+                    cmd = db.GetSqlStringCommand(string.Format(sqlString, backTable, i, tempTable));
+                    cmd.Connection = conn;
+                    cmd.ExecuteNonQuery();
+                }
+                #endregion
+
+                #region STEP4: 提取零售价
+                string priceTable=Core.DatabaseService.NewTempTableName();
+                // The flag is always true, so the retail price routine always runs. Its output
+                // table is not read in the final select.
+                var calcPriceWhileGetStockPrice = true;
+                if (calcPriceWhileGetStockPrice)
+                {
+                    cmd = db.GetStoredProcCommand("p_GetPriceByRetail");
+                    db.AddInParameter(cmd, "Customer_ID", DbType.AnsiString, customerId );
+                    db.AddInParameter(cmd, "Goods_No", DbType.AnsiString, "" );
+                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString,dataTable ); 
+                    db.AddInParameter(cmd, "DataTable", DbType.AnsiString,priceTable );
+                    cmd.Connection = conn;
+                    cmd.ExecuteNonQuery();
+                }
+                #endregion
+
+                #region STEP5:提取返回计算后数据
+                // Quantities are summed across all permitted shops, so one row is returned per
+                // goods, colour, length and size. Grouping on SizeIndex lets the ORDER BY sort
+                // sizes by their position rather than by text.
+                sqlString = string.Format(@"SELECT CAST(0 AS bit) AS [Select],
+                            a.Goods_No,g.Goods_Name,a.ColorID,clr.Color,a.Long,a.[Size],
+                            SUM(a.Quantity) Quantity
+                        FROM [{0}] a
+                            INNER JOIN Goods g ON a.Goods_No=g.Goods_No
+                            INNER JOIN Customer w ON a.Customer_Id=w.Customer_Id
+                            LEFT JOIN vGoodsColor clr ON a.Goods_No=clr.Goods_No AND a.ColorID=clr.ColorID
+                            LEFT JOIN vGoodsDpPrice C ON C.Customer_ID = W.AccountCustomer_ID AND A.Goods_No = C.Goods_No
+                        WHERE 1=1 
+                        GROUP BY a.SizeIndex, a.Goods_No,g.Goods_Name,a.ColorID,clr.Color,a.Long,a.[Size]
+                        {1}                        
+                        ORDER BY  a.Goods_No,g.Goods_Name,a.ColorID,clr.Color,a.Long,a.SizeIndex     
+                    ", backTable, "HAVING SUM(a.Quantity)>=1");
+
+                cmd = db.GetSqlStringCommand(sqlString);
+                cmd.Connection = conn;
+                return db.ExecuteDataSet(cmd);
+                #endregion
+            }
+        }
+
+		
+
+    }
+
+    
+}
