@@ -279,8 +279,8 @@ namespace Torvoza.Fgs.DAL {
                         // The right table name is passed by ref and may be replaced by the call. A
                         // true result means the user can see every brand, so the whole Goods table
                         // is used.
-                        if (!Torvoza.Fgs.DAL.Generic.ExistsAllRightForBrand(userNo
-                            , false, ref rightBrandTable)) {
+                        if (!ExistsAllRightForBrand(userNo
+                            , false, out rightBrandTable)) {
                             // A "##" global temp table needs a unique name; the GUID keeps
                             // concurrent calls from clashing.
                             goodsTable = "##" + Guid.NewGuid().ToString("N");
@@ -460,8 +460,8 @@ namespace Torvoza.Fgs.DAL {
                 if (string.IsNullOrEmpty(goods_No)) {
                     if (dsGoods == null) {
                         string rightBrandTable = "RightBrand";
-                        if (!Torvoza.Fgs.DAL.Generic.ExistsAllRightForBrand(userNo
-                            , false, ref rightBrandTable)) {
+                        if (!ExistsAllRightForBrand(userNo
+                            , false, out rightBrandTable)) {
                             goodsTable = "##" + Guid.NewGuid().ToString("N");
                             StringBuilder sqlForRightBrand = new StringBuilder();
                             sqlForRightBrand.AppendFormat("SELECT DISTINCT g.Goods_No INTO [{0}] FROM Goods g", goodsTable);
@@ -613,8 +613,8 @@ namespace Torvoza.Fgs.DAL {
                 if (string.IsNullOrEmpty(goods_No)) {
                     if (dsGoods == null) {
                         string rightBrandTable = "RightBrand";
-                        if (!Torvoza.Fgs.DAL.Generic.ExistsAllRightForBrand(userNo
-                            , false, ref rightBrandTable)) {
+                        if (!ExistsAllRightForBrand(userNo
+                            , false, out rightBrandTable)) {
                             goodsTable = "##" + Guid.NewGuid().ToString("N");
                             StringBuilder sqlForRightBrand = new StringBuilder();
                             sqlForRightBrand.AppendFormat("SELECT DISTINCT g.Goods_No INTO [{0}] FROM Goods g", goodsTable);

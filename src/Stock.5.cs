@@ -4,7 +4,6 @@ using System.Text;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Torvoza.Fgs.DAL.Common;
 using System.Data.SqlClient;
 using Torvoza.Core;
 using Regent.DB;

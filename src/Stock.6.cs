@@ -353,7 +353,7 @@ namespace Torvoza.Fgs.DAL
                 string rightback = "RightBrand";
                 // When this returns false the user sees only the brands listed for them in
                 // RightBrand. Each stock query then joins Goods and RightBrand and binds @UserNo.
-                bool bRightForGoodsInfo = Generic.ExistsAllRightForBrand(userNo,false,ref rightback);
+                bool bRightForGoodsInfo = ExistsAllRightForBrand(userNo,false,out rightback);
 
                 string tablecustomerStock=DatabaseService.NewTempTableName();
                 if (!string.IsNullOrEmpty(tableOfCustScope))

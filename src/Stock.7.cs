@@ -1032,7 +1032,7 @@ namespace Torvoza.Fgs.DAL
             cmdStruct.CommandType = CommandType.Text;
             cmdStruct.Parameters = dbParams;
             da.ExecuteNonQuery(cmdStruct);
-            return Common.ToBool(dbParams[2].Value);
+            return ConvertService.ConvertToBool(dbParams[2].Value);
             #endregion
         }
 

@@ -91,7 +91,7 @@ namespace Torvoza.Fgs.DAL
                         string userRightGoodsTable = "RightBrand";
                         // The call reports whether the user holds rights for every brand. Only a
                         // user with partial rights gets a filtered list of articles.
-                        if (!Generic.ExistsAllRightForBrand(userNo, false, ref userRightGoodsTable))
+                        if (!ExistsAllRightForBrand(userNo, false, out userRightGoodsTable))
                         {
                             // A GUID in "N" form gives 32 hex characters with no dashes, so each
                             // call gets its own global temp table name. Concurrent calls therefore
@@ -285,7 +285,7 @@ namespace Torvoza.Fgs.DAL
                         string userRightGoodsTable = "RightBrand";
                         // The call reports whether the user holds rights for every brand. Only a
                         // user with partial rights gets a filtered list of articles.
-                        if (!Generic.ExistsAllRightForBrand(userNo, false, ref userRightGoodsTable))
+                        if (!ExistsAllRightForBrand(userNo, false, out userRightGoodsTable))
                         {
                             // A GUID in "N" form gives 32 hex characters, so each call gets its
                             // own global temp table name.
@@ -469,7 +469,7 @@ namespace Torvoza.Fgs.DAL
                     if (dsGoods == null)
                     {
                         string userRightGoodsTable = "RightBrand";
-                        if (!Generic.ExistsAllRightForBrand(userNo, false, ref userRightGoodsTable))
+                        if (!ExistsAllRightForBrand(userNo, false, out userRightGoodsTable))
                         {
                             goodsTable = "##" + Guid.NewGuid().ToString("N");
                             System.Text.StringBuilder sqlCmd = new System.Text.StringBuilder();
