@@ -484,7 +484,7 @@ namespace Torvoza.Fgs.DAL
                 if (dsWarehouse != null)
                 {
                     DataTable dt = dsWarehouse.Tables[0];
-                    dt.TableName = "Warehouse_No";
+                    dt.Columns[0].ColumnName = "Warehouse_No";
                     warehouseTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dt);
                 }
 
