@@ -100,7 +100,7 @@ namespace Torvoza.Fgs.DAL.Tests
             Assert.Equal("u1", rights.Value("UserNo"));
             SentCommand recalc = Sent("p_ReCalcStockByWarehouse");
             Assert.Equal(IntoTable(rights), recalc.Value("WarehouseTable"));
-            Assert.Equal(1, SentAll("INSERT INTO [" + recalc.Value("GoodsTable") + "]").Count);
+            Assert.Single(SentAll("INSERT INTO [" + recalc.Value("GoodsTable") + "]"));
             Assert.Equal(2, SentAll("FROM [" + recalc.Value("DataTable") + "] a").Count);
             Assert.Equal(new object[] { "C1", recalc.Value("GoodsTable") }, new[] { "Customer_ID", "GoodsTable" }.Select(Sent("p_GetPriceByRetail").Value));
             Assert.Contains("HAVING SUM(a.Quantity)>=1", Sent("CAST(0 AS bit) AS [Select]").Text);
