@@ -108,7 +108,7 @@ namespace Torvoza.Fgs.DAL
             dictFiedls.Add("definition6", "Definition6");
             dictFiedls.Add("definition7", "Definition7");
             dictFiedls.Add("definition8", "Definition8");
-            dictFiedls.Add("picture1", "Picture1");
+            dictFiedls.Add("picture1", "Picture");
             dictFiedls.Add("picture2", "Picture2");
             dictFiedls.Add("picture3", "Picture3");
             dictFiedls.Add("goodsdate", "GoodsDate");
@@ -166,7 +166,7 @@ namespace Torvoza.Fgs.DAL
                 sqlBuilder.AppendLine("        GD.Toplife, GD.ShoeFlower, GD.TextleLabel, GD.Pack, GD.Block, GD.MachiningTechnics, GD.Heel, ");
                 sqlBuilder.AppendLine("        GD.HeelHigh, GD.CanisterHigh, G.Category2, G.ReturnCycle, G.BackCycle, ");
                 sqlBuilder.AppendLine("        G.Definition1, G.Definition2, G.Definition3, G.Definition4, G.Definition5, G.Definition6,");
-                sqlBuilder.AppendLine("        G.Definition7, G.Definition8, G.Picture AS Picture1, G.Picture2, G.Picture3, G.GoodsDate, ");
+                sqlBuilder.AppendLine("        G.Definition7, G.Definition8, G.Picture, G.Picture2, G.Picture3, G.GoodsDate, ");
                 sqlBuilder.AppendLine("        G.EstimatedDeliveryDate, G.Designer, G.Property, G.XingZhi, G.DpPart, G.SafeCategory,");
                 // Both customer prices start at 0. They are filled only by the updates below, and
                 // goods with no matching price keep 0.

@@ -130,7 +130,7 @@ namespace Torvoza.Fgs.DAL.Tests
         public void Barcode_detail_export_selects_the_asked_fields_picture1_included()
         {
             SizeCount(2);
-            StandInServer.AnswerTables("GROUP BY  Goods_No, Picture1", Table("Goods_No,Picture1,Quantity", "G1", "g1.jpg", 3));
+            StandInServer.AnswerTables("GROUP BY  Goods_No, Picture", Table("Goods_No,Picture,Quantity", "G1", "g1.jpg", 3));
             DataSet data = new DataSet();
             DataTable fields = Table("Field", "Goods_No", "PICTURE1", "quantity", "nothing");
             fields.TableName = "OutItem";
@@ -141,15 +141,16 @@ namespace Torvoza.Fgs.DAL.Tests
 
             DataSet ds = Stock.ExportStockBarCodeDetail(data, "u1", "C1");
 
-            SentCommand all = Sent("G.Picture AS Picture1");
-            SentCommand result = Sent("GROUP BY  Goods_No, Picture1");
-            Assert.Contains(" SELECT  Goods_No, Picture1, SUM(Quantity) As Quantity", result.Text);
+            SentCommand all = Sent("CAST(0 AS Numeric(18,2)) As CustomerDpPrice");
+            SentCommand result = Sent("GROUP BY  Goods_No, Picture");
+            Assert.Contains(" SELECT  Goods_No, Picture, SUM(Quantity) As Quantity", result.Text);
+            Assert.EndsWith("GROUP BY  Goods_No, Picture", result.Text.TrimEnd());
             Assert.Contains("FROM [" + IntoTable(all) + "]", result.Text);
             string goodsTable = IntoTable(Sent("SELECT DISTINCT Goods_No INTO"));
             SentCommand price = Sent("p_GetPriceByRetail");
             Assert.Equal(new object[] { "C1", goodsTable }, new[] { "Customer_ID", "GoodsTable" }.Select(price.Value));
             Assert.Contains("INNER JOIN [" + price.Value("DataTable") + "] B", Sent("SET CustomerDpPrice").Text);
-            Assert.Equal("g1.jpg", ds.Tables[0].Rows[0]["Picture1"]);
+            Assert.Equal("g1.jpg", ds.Tables[0].Rows[0]["Picture"]);
         }
     }
 }
