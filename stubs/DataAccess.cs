@@ -199,8 +199,8 @@ namespace Regent.DB
         }
 
         /// <summary>
-        /// Text columns are as wide as their longest value, so that an index can be built on
-        /// them.
+        /// Text columns are NVARCHAR(450): wide enough for any code inserted into the copy later,
+        /// and still short enough for an index key. Longer values take NVARCHAR(MAX).
         /// </summary>
         private static string SqlTypeOf(DataColumn column)
         {
@@ -221,7 +221,7 @@ namespace Regent.DB
             {
                 length = Math.Max(length, Convert.ToString(row[column]).Length);
             }
-            return length <= 4000 ? "NVARCHAR(" + length + ")" : "NVARCHAR(MAX)";
+            return length <= 450 ? "NVARCHAR(450)" : "NVARCHAR(MAX)";
         }
 
         private static CommandStruct TextCommand(string commandText)

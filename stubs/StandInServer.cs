@@ -78,8 +78,8 @@ namespace SqlServerStandIn
             foreach (System.Data.Common.DbParameter parameter in command.Parameters)
             {
                 object value;
-                if (parameter.Direction != ParameterDirection.Input && answer.Outputs.TryGetValue(parameter.ParameterName.TrimStart('@'), out value))
-                    parameter.Value = value;
+                if (parameter.Direction != ParameterDirection.Input)
+                    parameter.Value = answer.Outputs.TryGetValue(parameter.ParameterName.TrimStart('@'), out value) ? value : DBNull.Value;
             }
             return answer;
         }

@@ -130,6 +130,10 @@ namespace Torvoza.Fgs.DAL.Tests
             Assert.Equal(12.5m, Stock.GetCustomerStockByGoodsExByDecimal("C01", "G1", "01", "A", "S2", "2"));
             Assert.Equal("S2", Sent("pn_GetCustomerStockByGoods").Value("@sizeColumn"));
 
+            // The procedure leaves @count NULL: the count stays 0.
+            StandInServer.Reset();
+            Assert.Equal(0m, Stock.GetCustomerStockByGoodsExByDecimal("C01", "G1", "01", "A", "S2", "2"));
+
             // Usable stock: the size column goes into the query quoted.
             StandInServer.Reset();
             StandInServer.AnswerScalar("FROM ChannelOptionsSet", "1");

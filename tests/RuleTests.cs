@@ -52,7 +52,7 @@ namespace Torvoza.Fgs.DAL.Tests
                 string name = DatabaseService.DataTableToSqlTmpTable(db, conn, table);
 
                 Assert.Equal(ConnectionState.Open, conn.State);
-                Assert.Equal("CREATE TABLE [" + name + "]([Goods_No] NVARCHAR(4) NULL,[Qty] INT NULL,[Price] DECIMAL(18,4) NULL,[Made] DATETIME NULL,[Open] BIT NULL)",
+                Assert.Equal("CREATE TABLE [" + name + "]([Goods_No] NVARCHAR(450) NULL,[Qty] INT NULL,[Price] DECIMAL(18,4) NULL,[Made] DATETIME NULL,[Open] BIT NULL)",
                     StandInServer.Sent[0].Text);
                 var inserts = StandInServer.Sent.Skip(1).ToList();
                 Assert.Equal(2, inserts.Count);

@@ -138,6 +138,8 @@ namespace Torvoza.Fgs.DAL.Tests
 
             DataSet ds = Stock.CompareUsableStockByO2oKsCustomer("KS1", Set(detail));
 
+            // The order copy's Size column, made from sizes M and L, also takes the stock rows' XL.
+            Assert.Contains("[Size] NVARCHAR(450) NULL", Sent("CREATE TABLE").Text);
             string goodsTable = IntoTable(Sent("SELECT DISTINCT Goods_No INTO"));
             SentCommand usable = Sent("p_GetUsableStockByKSCustomer");
             Assert.Equal(new object[] { "KS1", "", goodsTable, DateTime.Today }, new[] { "@KSCustomer_ID", "@Goods_No", "@GoodsTable", "@EndDate" }.Select(usable.Value));

@@ -192,7 +192,7 @@ namespace Torvoza.Fgs.DAL.Tests
 
             SentCommand create = SentAll("CREATE TABLE").First();
             string warehouseTable = create.Text.Split('[', ']')[1];
-            Assert.Contains("([Warehouse_No] NVARCHAR(3) NULL)", create.Text);
+            Assert.Contains("([Warehouse_No] NVARCHAR(450) NULL)", create.Text);
             SentCommand like = Sent("LIKE '%'+@Goods_No+'%'");
             SentCommand proc = Sent("p_ReCalcStockByWarehouse");
             Assert.Equal(new object[] { warehouseTable, IntoTable(like), "A1", "" }, new[] { "WarehouseTable", "GoodsTable", "Goods_No", "Warehouse_No" }.Select(proc.Value));
