@@ -13,8 +13,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         static DatabaseFactory()
         {
-            // The providers that .NET Framework's machine.config would list: SQL Server's, whose
-            // type is loaded only when an entry asks for it, and the SQL Server stand-in.
+            // SQL Server's provider, as .NET Framework's machine.config lists it (its type is loaded
+            // only when an entry asks for it), and the SQL Server stand-in.
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", "System.Data.SqlClient.SqlClientFactory, System.Data.SqlClient");
             DbProviderFactories.RegisterFactory(SqlServerStandIn.StandInServer.ProviderName, SqlServerStandIn.StandInFactory.Instance);
         }
