@@ -425,11 +425,9 @@ namespace Torvoza.Fgs.DAL
                 strSql.AppendLine(",(" + sSizeCnt + ") AS 可用库存$数量");
                 strSql.AppendLine("FROM [" + StockTable + "] A ");
 
-                // No connection is set on this command, so ExecuteDataSet opens its own
-                // connection, separate from conn. The final SELECT therefore reads StockTable from
-                // outside the connection that created it.
                 dbCmd = db.GetSqlStringCommand(strSql.ToString());
                 dbCmd.CommandType = CommandType.Text;
+                dbCmd.Connection = conn;
 
 
                 dsRtn = db.ExecuteDataSet(dbCmd);
@@ -498,64 +496,70 @@ namespace Torvoza.Fgs.DAL
                 Regent.DB.DataAccess dataAccess = new Regent.DB.DataAccess();
                 dataAccess.ManualConnection = true;
 
-                string stockTable = string.Empty;
-
-                if (isOpen)
+                try
                 {
-                    // The usable stock table is rebuilt only for this customer and item, from the
-                    // default DateTime up to now. Manual connection mode is set first so the
-                    // temporary table it creates is still reachable from the query that follows on
-                    // the same connection.
-                    stockTable= ReCalcStockByCustomer(dataAccess, "", customerId, "", goodsId, default(DateTime), DateTime.Now);
+                    string stockTable = string.Empty;
+
+                    if (isOpen)
+                    {
+                        // The usable stock table is rebuilt only for this customer and item, from the
+                        // default DateTime up to now. Manual connection mode is set first so the
+                        // temporary table it creates is still reachable from the query that follows on
+                        // the same connection.
+                        stockTable= ReCalcStockByCustomer(dataAccess, "", customerId, "", goodsId, default(DateTime), DateTime.Now);
+                    }
+
+                    System.Data.IDataParameter[] parameters = new System.Data.IDataParameter[5];
+                    parameters[0] = dataAccess.AddParameter("@p1", Regent.DB.DataAccess.DataType.Decimal);
+                    parameters[0].Direction = System.Data.ParameterDirection.Output;
+                    parameters[1] = dataAccess.AddParameter("@p2", Regent.DB.DataAccess.DataType.String);
+                    parameters[1].Value = customerId;
+                    parameters[2] = dataAccess.AddParameter("@p3", Regent.DB.DataAccess.DataType.String);
+                    parameters[2].Value = goodsId;
+                    parameters[3] = dataAccess.AddParameter("@p4", Regent.DB.DataAccess.DataType.String);
+                    parameters[3].Value = colorId;
+                    parameters[4] = dataAccess.AddParameter("@p5", Regent.DB.DataAccess.DataType.String);
+                    parameters[4].Value = longId;
+
+                    Regent.DB.DataAccess.CommandStruct cmd = new Regent.DB.DataAccess.CommandStruct();
+
+                    System.Text.StringBuilder sqlCmdText = new System.Text.StringBuilder();
+
+                    // The size column goes into the SQL text as an identifier, because a parameter
+                    // cannot name a column. It is therefore quoted here, while the customer, goods,
+                    // colour and length values stay as parameters.
+                    string sizeColumnName = QuoteSizeColumnName(sizeColumn);
+
+                    if (isOpen)
+                    {
+                        sqlCmdText.AppendLine(String.Format("SELECT @p1=SUM({0}) FROM [{1}] A", sizeColumnName, stockTable));//查询可用库存
+                        sqlCmdText.AppendLine(" WHERE A.Customer_ID=@p2 AND A.Goods_No=@p3 AND A.ColorID=@p4 AND A.Long=@p5");
+                    }
+                    else
+                    {
+                        sqlCmdText.AppendLine(String.Format("SELECT @p1=SUM({0}) FROM cstock a", sizeColumnName));//查询现有库存
+                        sqlCmdText.AppendLine(" INNER JOIN cstockDetail b ON a.stockCode=b.stockCode");
+                        sqlCmdText.AppendLine(" WHERE a.customer_id=@p2 AND a.goods_no=@p3 AND b.colorid=@p4 AND b.long=@p5");
+                    }
+
+                    cmd.CommandText = sqlCmdText.ToString();
+                    cmd.CommandType = System.Data.CommandType.Text; //要执行的类型
+                    cmd.Parameters = parameters;
+
+                    dataAccess.ExecuteNonQuery(cmd);
+                    // SUM over no matching rows returns NULL. This conversion turns that into a count
+                    // of 0 instead of failing.
+                    count = Torvoza.Core.ConvertService.ConvertToDecimal(parameters[0].Value);
+
+                    return count;
                 }
-
-                System.Data.IDataParameter[] parameters = new System.Data.IDataParameter[5];
-                parameters[0] = dataAccess.AddParameter("@p1", Regent.DB.DataAccess.DataType.Decimal);
-                parameters[0].Direction = System.Data.ParameterDirection.Output;
-                parameters[1] = dataAccess.AddParameter("@p2", Regent.DB.DataAccess.DataType.String);
-                parameters[1].Value = customerId;
-                parameters[2] = dataAccess.AddParameter("@p3", Regent.DB.DataAccess.DataType.String);
-                parameters[2].Value = goodsId;
-                parameters[3] = dataAccess.AddParameter("@p4", Regent.DB.DataAccess.DataType.String);
-                parameters[3].Value = colorId;
-                parameters[4] = dataAccess.AddParameter("@p5", Regent.DB.DataAccess.DataType.String);
-                parameters[4].Value = longId;
-
-                Regent.DB.DataAccess.CommandStruct cmd = new Regent.DB.DataAccess.CommandStruct();
-
-                System.Text.StringBuilder sqlCmdText = new System.Text.StringBuilder();
-
-                // The size column goes into the SQL text as an identifier, because a parameter
-                // cannot name a column. It is therefore quoted here, while the customer, goods,
-                // colour and length values stay as parameters.
-                string sizeColumnName = QuoteSizeColumnName(sizeColumn);
-
-                if (isOpen)
+                finally
                 {
-                    sqlCmdText.AppendLine(String.Format("SELECT @p1=SUM({0}) FROM [{1}] A", sizeColumnName, stockTable));//查询可用库存
-                    sqlCmdText.AppendLine(" WHERE A.Customer_ID=@p2 AND A.Goods_No=@p3 AND A.ColorID=@p4 AND A.Long=@p5");
+                    // Turning manual connection off releases the connection that held the usable stock
+                    // table. It must come after the query has run, or the temporary table would be
+                    // gone before it is read.
+                    dataAccess.ManualConnection = false;//关闭连接
                 }
-                else
-                {
-                    sqlCmdText.AppendLine(String.Format("SELECT @p1=SUM({0}) FROM cstock a", sizeColumnName));//查询现有库存
-                    sqlCmdText.AppendLine(" INNER JOIN cstockDetail b ON a.stockCode=b.stockCode");
-                    sqlCmdText.AppendLine(" WHERE a.customer_id=@p2 AND a.goods_no=@p3 AND b.colorid=@p4 AND b.long=@p5");
-                }
-
-                cmd.CommandText = sqlCmdText.ToString();
-                cmd.CommandType = System.Data.CommandType.Text; //要执行的类型
-                cmd.Parameters = parameters;
-
-                dataAccess.ExecuteNonQuery(cmd);
-                // Turning manual connection off releases the connection that held the usable stock
-                // table. It must come after the query has run, or the temporary table would be
-                // gone before it is read.
-                dataAccess.ManualConnection = false;//关闭连接
-                // SUM over no matching rows returns NULL. This conversion turns that into a count
-                // of 0 instead of failing.
-                count = Torvoza.Core.ConvertService.ConvertToDecimal(parameters[0].Value);
-
-                return count;
             }
         }
 

@@ -614,6 +614,7 @@ namespace Torvoza.Fgs.DAL
                     sb.AppendLine("GROUP BY a.Goods_No,g.Goods_Name,a.ColorID,clr.Color,a.Long");
 
                     DbCommand cmd = db.GetSqlStringCommand(sb.ToString());
+                    cmd.Connection = conn;
                     return db.ExecuteDataSet(cmd);
                 }
             }

@@ -272,6 +272,7 @@ namespace Torvoza.Fgs.DAL
                 // The transaction starts only after the recalculation. The recalculated temp table
                 // and the bill table are built outside it, so a rollback does not remove them.
                 DbTransaction tran = conn.BeginTransaction();
+                bool committed = false;
                 try
                 {
                     //1.删除原有的
@@ -318,9 +319,10 @@ namespace Torvoza.Fgs.DAL
                     // no Transaction set, and on SqlClient a command without it cannot run while a
                     // transaction is still open on the connection.
                     tran.Commit();
+                    committed = true;
                     // Publishes the snapshot table name after the commit so readers never see
-                    // uncommitted data. If this or the drop throws, the catch calls Rollback on a
-                    // transaction that was already committed, and that call throws too.
+                    // uncommitted data. If this or the drop throws, the committed snapshot stays
+                    // and the error is passed on.
                     Publish.AddArticle(true, hsTable);//更新版本
                     //4. 删除临时表
                     DbCommand dcDropTable = db.GetStoredProcCommand("p_DropTable");
@@ -332,7 +334,7 @@ namespace Torvoza.Fgs.DAL
                 {
                     // Rollback undoes steps 1 to 3.6 together, so the old snapshot is kept
                     // whenever the rebuild fails partway.
-                    tran.Rollback();
+                    if (!committed) tran.Rollback();
                     throw ex;
                 }
             }
@@ -358,6 +360,7 @@ namespace Torvoza.Fgs.DAL
                 string table = ReCalcStockByCustomerForWay(db, conn, string.Empty, customer_ID, string.Empty, string.Empty
                     , new DateTime(1900, 1, 1), date, true, billForCustomerWay);
                 DbTransaction tran = conn.BeginTransaction();
+                bool committed = false;
                 try
                 {
                     //1.删除原有的
@@ -401,6 +404,7 @@ namespace Torvoza.Fgs.DAL
                     dcInsertSumData.Transaction = tran;
                     dcInsertSumData.ExecuteNonQuery();
                     tran.Commit();
+                    committed = true;
                     //4. 删除临时表
                     DbCommand dcDropTable = db.GetStoredProcCommand("p_DropTable");
                     db.AddInParameter(dcDropTable, "TableName", DbType.AnsiString, table);
@@ -412,7 +416,7 @@ namespace Torvoza.Fgs.DAL
                 }
                 catch (Exception ex)
                 {
-                    tran.Rollback();
+                    if (!committed) tran.Rollback();
                     throw ex;
                 }
             }

@@ -107,6 +107,7 @@ namespace Torvoza.Fgs.DAL
 
                 DbCommand cmd = db.GetSqlStringCommand(sb.ToString());
                 db.AddInParameter(cmd, "Warehouse_No", DbType.AnsiString, warehouse_no);
+                cmd.Connection = conn;
                 ds = db.ExecuteDataSet(cmd);
             }
             return ds;
@@ -345,7 +346,7 @@ namespace Torvoza.Fgs.DAL
                 bool allRight = ConvertService.ConvertToInt(dataAccess.ExecuteScalar(cs)) > 0;  
 
                 if (!allRight)
-                    goodsWhereCause = " AND b.goods_no IN (SELECT goods_no FROM goods WHERE brand IN (SELECT brand FROM rightBrand)) ";
+                    goodsWhereCause = " AND b.goods_no IN (SELECT goods_no FROM goods WHERE brand IN (SELECT brand FROM rightBrand WHERE userNo = @userId)) ";
 
                 string wt = "";
                 // An empty warehouseTable adds no join, so the stock query covers every warehouse

@@ -596,6 +596,15 @@ namespace Torvoza.Fgs.DAL
                         string usableTableNameTemp = DatabaseService.NewTempTableName();
 
                         string usableTableName = GetUsableStockTable(db, conn, string.Empty, tableOfWarehouseScope, string.Empty, tableOfGoodsInfoA);
+                        // The same brand restriction as the other stock queries: goods of brands
+                        // not listed for the user in RightBrand are dropped.
+                        if (!bRightForGoodsInfo)
+                        {
+                            cmd = db.GetSqlStringCommand("DELETE A FROM " + usableTableName + " A WHERE NOT EXISTS(SELECT 1 FROM Goods G INNER JOIN RightBrand rb ON G.Brand = rb.Brand WHERE G.Goods_No = A.Goods_No AND rb.UserNo = @UserNo)");
+                            db.AddInParameter(cmd, "@UserNo", DbType.AnsiString, userNo);
+                            cmd.Connection = conn;
+                            cmd.ExecuteNonQuery();
+                        }
 
                         if (IsVerticalSize)
                         {
@@ -848,7 +857,7 @@ namespace Torvoza.Fgs.DAL
                         // and an in-transit row. Here they are summed.
                         builder.AppendLine("    SELECT Goods_No, Goods_Name, ColorID, Color, Long, Size, SUM(Quantity) AS Qty,SUM(RetailAmount) AS Amt");
                         builder.AppendLine("    FROM " + tableOfGoodsScopeEx + " A ");
-                        builder.AppendLine("    WHERE ItemID = @ItemID");
+                        builder.AppendLine("    WHERE ItemID = @ItemID AND Mode = @Mode");
                         builder.AppendLine("    GROUP BY Goods_No, Goods_Name, ColorID, Color, Long, Size");
                         builder.AppendLine(")");
 
@@ -865,6 +874,7 @@ namespace Torvoza.Fgs.DAL
                         builder.AppendLine("INNER JOIN cteChannelData B ON A.Goods_No = B.Goods_No AND A.ColorID = B.ColorID AND A.Long = B.Long AND A.Size = B.Size ");
                         cmd = db.GetSqlStringCommand(builder.ToString());
                         db.AddInParameter(cmd, "@ItemID", DbType.AnsiString, sItem);
+                        db.AddInParameter(cmd, "@Mode", DbType.String, itemType);
                         cmd.Connection = conn;
                         cmd.ExecuteNonQuery();
 

@@ -658,6 +658,7 @@ namespace Torvoza.Fgs.DAL
                 sqlString.AppendLine("GROUP BY A.Customer_ID, A.Goods_No, A.ColorID, A.Long");
                 DbCommand cmd = db.GetSqlStringCommand(sqlString.ToString());
                 db.AddInParameter(cmd, "Customer_ID", DbType.AnsiString, customerID);
+                cmd.Connection = conn;
                 ds = db.ExecuteDataSet(cmd);
             }
 

@@ -270,8 +270,8 @@ namespace Torvoza.Fgs.DAL
                 // dictFiedls, so at least one known column must be requested.
                 string fieldStr = fieldBuilder.ToString().Substring(1);
                 // The GROUP BY holds every chosen column except the SUM one. If only "quantity" is
-                // chosen, groupFieldBuilder stays empty and Substring(1) throws.
-                string groupStr = string.Format(" GROUP BY {0}", groupFieldBuilder.ToString().Substring(1));
+                // chosen, there is no GROUP BY and the one row holds the total.
+                string groupStr = groupFieldBuilder.Length == 0 ? string.Empty : string.Format(" GROUP BY {0}", groupFieldBuilder.ToString().Substring(1));
 
                 sqlBuilder.Length = 0;
                 sqlBuilder.AppendLine(" SELECT " + fieldStr);

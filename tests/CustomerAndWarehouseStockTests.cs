@@ -76,6 +76,7 @@ namespace Torvoza.Fgs.DAL.Tests
             SentCommand query = Sent("RTRIM(LTRIM(A.Customer_ID))");
             Assert.Contains(", SUM(ISNULL(s2,0)) AS s2", query.Text);
             Assert.Contains("FROM " + recalc.Value("DataTable") + " A", query.Text);
+            Assert.Equal(recalc.Connection, query.Connection);
             Assert.Equal("CustomerStock", ds.Tables[0].TableName);
         }
 
@@ -120,6 +121,7 @@ namespace Torvoza.Fgs.DAL.Tests
             SentCommand query = Sent("[在途库存$合计]");
             Assert.Contains("FROM [" + recalc.Value("@DataTable") + "] a LEFT JOIN [" + way.Value("DataTable") + "] b", query.Text);
             Assert.Contains(",SUM(b.S2) [在途库存$S2]", query.Text);
+            Assert.Equal(way.Connection, query.Connection);
             Assert.Equal("G1", ds.Tables[0].Rows[0][0]);
         }
 
@@ -210,6 +212,7 @@ namespace Torvoza.Fgs.DAL.Tests
             SentCommand query = Sent("B.Goods_Name");
             Assert.Contains("HAVING SUM(0+ISNULL(A.S1,0)+ISNULL(A.S2,0)) <> 0", query.Text);
             Assert.Equal("W01", query.Value("Warehouse_No"));
+            Assert.Equal(Sent("p_ReCalcStockByWarehouse").Connection, query.Connection);
             Assert.Equal(-1, ds.Tables[0].Rows[0]["Quantity"]);
         }
 

@@ -104,6 +104,12 @@ namespace Torvoza.Fgs.DAL.Tests
             };
 
             Assert.Equal(new[] { true, true, true, true, true, true }, run("1"));
+            // Usable stock keeps to the user's brands, and a pivot column sums its own kind of
+            // location only.
+            Assert.Contains("RightBrand rb ON G.Brand = rb.Brand", Sent("DELETE A FROM " + Sent("p_GetUsableStock").Value("@DataTable") + " A").Text);
+            SentCommand shopColumn = Sent("A.[Cust#C01] = B.Qty");
+            Assert.Contains("WHERE ItemID = @ItemID AND Mode = @Mode", shopColumn.Text);
+            Assert.Equal("店铺", shopColumn.Value("@Mode"));
             Assert.Equal(new[] { false, false, false, false, false, false }, run("true"));
             Assert.Equal(new[] { false, false, false, false, false, false }, run("2"));
         }
@@ -127,6 +133,7 @@ namespace Torvoza.Fgs.DAL.Tests
             SentCommand result = Sent("可用库存$数量");
             Assert.Contains(",ISNULL(A.S2,0) AS 可用库存$S2", result.Text);
             Assert.Contains(",(0+ISNULL(S1,0)+ISNULL(S2,0)) AS 可用库存$数量", result.Text);
+            Assert.Equal(wares.Connection, result.Connection);
             Assert.Equal("Stock", ds.Tables[0].TableName);
         }
 

@@ -154,6 +154,7 @@ namespace Torvoza.Fgs.DAL.Tests
             Assert.Contains("c.S2", unpivot.Text);
             Assert.Contains("INNER JOIN [##goods] ggg ON b.goods_no=ggg.goods_no INNER JOIN [##ware] wt", unpivot.Text);
             Assert.Contains("rightware WHERE userNo = @userId", unpivot.Text);
+            Assert.Contains("SELECT brand FROM rightBrand WHERE userNo = @userId", unpivot.Text);
             Assert.EndsWith("IF '##goods' LIKE '#%' DROP TABLE [##goods]", unpivot.Text);
             Assert.Equal("C1", Sent("EXEC p_GetPriceByRetail").Value("@CustomerId"));
             Assert.Equal(3, ds.Tables[0].Rows[0]["quantity"]);
