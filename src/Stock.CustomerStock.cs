@@ -933,19 +933,19 @@ namespace Torvoza.Fgs.DAL
 
             // All three parameters are always bound, even when @Customer_ID or @SortingID does not
             // appear in the text.
-            IDataParameter[] pams = new IDataParameter[]
+            IDataParameter[] parameters = new IDataParameter[]
             {
                 da.AddParameter("@Customer_ID",DataAccess.DataType.AnsiString),
                 da.AddParameter("@Goods_No", DataAccess.DataType.AnsiString)
                 ,da.AddParameter("@SortingID", DataAccess.DataType.AnsiString)
             };
-            pams[0].Value = customer_ID;
-            pams[1].Value = goods_No;
-            pams[2].Value = sortingID;
+            parameters[0].Value = customer_ID;
+            parameters[1].Value = goods_No;
+            parameters[2].Value = sortingID;
 
             DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
             cs.CommandText = sqlTmpTable.ToString();
-            cs.Parameters = pams;
+            cs.Parameters = parameters;
             cs.CommandType = CommandType.Text;
 
             // Every INSERT and the final SELECT INTO run as one batch on the caller's connection,

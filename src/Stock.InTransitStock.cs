@@ -17,51 +17,51 @@ namespace Torvoza.Fgs.DAL
         {
             // The size count sets how many S1..Sn columns are generated for both stock and forward
             // orders. The same count must be used for both tables.
-            int vquantity = Generic.GetMaxSizeCount();
-            Regent.DB.DataAccess jdc = new Regent.DB.DataAccess();
+            int sizeCount = Generic.GetMaxSizeCount();
+            Regent.DB.DataAccess da = new Regent.DB.DataAccess();
             try
             {
                 // Keeps one connection open for all calls, so the temp tables built by the helpers
                 // stay visible to the final query. The finally block closes it and resets the
                 // flag.
-                jdc.ManualConnection = true;
+                da.ManualConnection = true;
                 bool backBillToProductionDepartment = false;
                 // Customer is passed as empty here, so usable stock is taken over the whole
                 // warehouse. Forward orders below are filtered by customer_ID.
-                string tableStockRest = GetUsableStockTable(jdc, userNo, warehouse_No, string.Empty,
+                string tableStockRest = GetUsableStockTable(da, userNo, warehouse_No, string.Empty,
                     goods_No, string.Empty, sortingID, applyOutID, wareLoadOutID, registerKey);
                 // The helper sets backBillToProductionDepartment through the out argument. That
                 // value only changes the column captions below; the figures are the same either
                 // way.
-                string tableFuturesNotFinish = GetFuturesNotFinishTable(jdc, vquantity, customer_ID, goods_No,
+                string tableFuturesNotFinish = GetFuturesNotFinishTable(da, sizeCount, customer_ID, goods_No,
                     sortingID, out backBillToProductionDepartment);
                 StringBuilder sql = new StringBuilder();
                 sql.AppendLine("SELECT LTRIM(RTRIM(@Goods_No)) Goods_No,g.Goods_Name, RTRIM(LTRIM(a.ColorID)) AS ColorID,clr.Color,RTRIM(LTRIM(a.Long)) AS Long ");
-                StringBuilder sbf = new StringBuilder();
+                StringBuilder sizeTotal = new StringBuilder();
                 // The row total starts at "0" and adds ISNULL of each size, so a missing size
                 // counts as zero. With 2 sizes it is 0+ISNULL(a.S1,0)+ISNULL(a.S2,0).
-                sbf.Append("0");
-                for (int siz = 1; siz <= vquantity; siz++)
+                sizeTotal.Append("0");
+                for (int i = 1; i <= sizeCount; i++)
                 {
-                    sql.AppendFormat(",SUM(a.S{0}) [可用库存$S{0}]", siz);
-                    sbf.AppendFormat("+ISNULL(a.S{0},0)", siz);
+                    sql.AppendFormat(",SUM(a.S{0}) [可用库存$S{0}]", i);
+                    sizeTotal.AppendFormat("+ISNULL(a.S{0},0)", i);
                 }
-                sql.AppendFormat(",SUM({0}) [可用库存$合计]", sbf);
+                sql.AppendFormat(",SUM({0}) [可用库存$合计]", sizeTotal);
                 // Resets the builder so the forward-order total is built from b.* columns only.
-                sbf.Length = 0;
-                sbf.Append("0");
-                for (int kyt = 1; kyt <= vquantity; kyt++)
+                sizeTotal.Length = 0;
+                sizeTotal.Append("0");
+                for (int i = 1; i <= sizeCount; i++)
                 {
                     if (backBillToProductionDepartment)
-                        sql.AppendFormat(",SUM(b.S{0}) [当前店铺期货未完成$S{0}]", kyt);
+                        sql.AppendFormat(",SUM(b.S{0}) [当前店铺期货未完成$S{0}]", i);
                     else
-                        sql.AppendFormat(",SUM(b.S{0}) [期货未完成$S{0}]", kyt);//开单期货
-                    sbf.AppendFormat("+ISNULL(b.S{0},0)", kyt);
+                        sql.AppendFormat(",SUM(b.S{0}) [期货未完成$S{0}]", i);//开单期货
+                    sizeTotal.AppendFormat("+ISNULL(b.S{0},0)", i);
                 }
                 if (backBillToProductionDepartment)
-                    sql.AppendFormat(",SUM({0}) [当前店铺期货未完成$合计]", sbf);
+                    sql.AppendFormat(",SUM({0}) [当前店铺期货未完成$合计]", sizeTotal);
                 else
-                    sql.AppendFormat(",SUM({0}) [期货未完成$合计]", sbf);
+                    sql.AppendFormat(",SUM({0}) [期货未完成$合计]", sizeTotal);
                 // LEFT JOIN keeps colours and lengths that have stock but no unfinished forward
                 // orders. Their forward columns come out NULL.
                 sql.AppendFormat(" FROM [{0}] a LEFT JOIN [{1}] b ON a.ColorID=b.ColorID AND a.Long=b.Long", tableStockRest, tableFuturesNotFinish);
@@ -70,16 +70,16 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine("     INNER JOIN Goods g ON g.Goods_No=@Goods_No");
                 sql.AppendLine("     INNER JOIN vGoodsColor clr ON clr.Goods_No=@Goods_No AND a.ColorID=clr.ColorID");
                 sql.AppendLine("GROUP BY g.Goods_Name,a.ColorID,clr.Color,a.Long");
-                IDataParameter[] spam = new IDataParameter[]
+                IDataParameter[] parameters = new IDataParameter[]
                 {
-                    jdc.AddParameter("@Goods_No", DataAccess.DataType.TextType),
+                    da.AddParameter("@Goods_No", DataAccess.DataType.TextType),
                 };
-                spam[0].Value = goods_No;
-                DataAccess.CommandStruct css = new DataAccess.CommandStruct();
-                css.CommandText = sql.ToString();
-                css.Parameters = spam;
-                css.CommandType = CommandType.Text;
-                return jdc.ExecuteQueryDataSet(css);
+                parameters[0].Value = goods_No;
+                DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
+                cs.CommandText = sql.ToString();
+                cs.Parameters = parameters;
+                cs.CommandType = CommandType.Text;
+                return da.ExecuteQueryDataSet(cs);
             }
             catch (Exception ex)
             {
@@ -88,8 +88,8 @@ namespace Torvoza.Fgs.DAL
             }
             finally
             {
-                jdc.Close();
-                jdc.ManualConnection = false;
+                da.Close();
+                da.ManualConnection = false;
             }
         }
         #region 按 仓库／客户 删除历史库存数据
@@ -614,9 +614,9 @@ namespace Torvoza.Fgs.DAL
                 }
                 // The result is empty but still has columns when no size was negative, because the
                 // first pass always creates the table.
-                DbCommand sds = db.GetSqlStringCommand(string.Format("SELECT * FROM [{0}]", tmpTable));
-                sds.Connection = conn;
-                return db.ExecuteDataSet(sds);
+                DbCommand cmd = db.GetSqlStringCommand(string.Format("SELECT * FROM [{0}]", tmpTable));
+                cmd.Connection = conn;
+                return db.ExecuteDataSet(cmd);
             }
         }
         #endregion

@@ -350,10 +350,10 @@ namespace Torvoza.Fgs.DAL
                 cmd.Connection = conn;
                 cmd.ExecuteNonQuery();
 
-                string rightback = "RightBrand";
+                string rightBrandTable = "RightBrand";
                 // When this returns false the user sees only the brands listed for them in
                 // RightBrand. Each stock query then joins Goods and RightBrand and binds @UserNo.
-                bool bRightForGoodsInfo = ExistsAllRightForBrand(userNo,false,out rightback);
+                bool bRightForGoodsInfo = ExistsAllRightForBrand(userNo,false,out rightBrandTable);
 
                 string tablecustomerStock=DatabaseService.NewTempTableName();
                 if (!string.IsNullOrEmpty(tableOfCustScope))

@@ -29,7 +29,7 @@ namespace Torvoza.Fgs.DAL {
             int maxSizeCount = Generic.GetMaxSizeCount();
             // This picks which Goods price column supplies the fallback dealer price for this
             // customer; its name is put straight into the final SELECT.
-            string dpPriceFiledName = Price.GetDpPriceFieldName(customer_id);
+            string dpPriceFieldName = Price.GetDpPriceFieldName(customer_id);
 
             
 
@@ -195,7 +195,7 @@ namespace Torvoza.Fgs.DAL {
                 }
 
                 //获取款号零售价
-                string dsPriceRetailTable = Torvoza.Core.DatabaseService.NewTempTableName();
+                string priceRetailTable = Torvoza.Core.DatabaseService.NewTempTableName();
                 // The retail price table is filled only when retail prices are requested. The
                 // final query joins it only under the same flag.
                 if (exportRetailPrice) {
@@ -205,7 +205,7 @@ namespace Torvoza.Fgs.DAL {
                     // from goodsTable.
                     regentDb.AddInParameter(command,"Goods_No",DbType.AnsiString,goods_no);
                     regentDb.AddInParameter(command,"GoodsTable",DbType.AnsiString,goodsTable);
-                    regentDb.AddInParameter(command,"DataTable",DbType.AnsiString,dsPriceRetailTable);
+                    regentDb.AddInParameter(command,"DataTable",DbType.AnsiString,priceRetailTable);
                     command.Connection = regentDbConn;
                     command.ExecuteNonQuery();
                 }
@@ -224,10 +224,10 @@ namespace Torvoza.Fgs.DAL {
                         GROUP BY a.SizeIndex,a.Warehouse_No,w.Warehouse_Na,
                             a.Goods_No,g.Goods_Name,a.ColorID,clr.Color,a.Long,a.[Size],ISNULL(C.DpPriceByRetail,g.[{0}]) {7}
                         {8}                        
-                    ",dpPriceFiledName
+                    ",dpPriceFieldName
                     ,(exportRetailPrice?",p.UnitPrice RetailPrice":"")
                     ,tmpResultTableName
-                    ,exportRetailPrice?string.Format("LEFT JOIN [{0}] p ON a.Goods_No=p.Goods_No",dsPriceRetailTable):""
+                    ,exportRetailPrice?string.Format("LEFT JOIN [{0}] p ON a.Goods_No=p.Goods_No",priceRetailTable):""
                     ,string.IsNullOrEmpty(colorid)?"":"AND a.ColorID=@ColorID"
                     ,string.IsNullOrEmpty(glong)?"":"AND a.Long=@Long"
                     ,string.IsNullOrEmpty(gsize)?"":"AND a.Size=@Size"                    

@@ -348,11 +348,11 @@ namespace Torvoza.Fgs.DAL
                 if (!allRight)
                     goodsWhereCause = " AND b.goods_no IN (SELECT goods_no FROM goods WHERE brand IN (SELECT brand FROM rightBrand WHERE userNo = @userId)) ";
 
-                string wt = "";
+                string warehouseJoin = "";
                 // An empty warehouseTable adds no join, so the stock query covers every warehouse
                 // the other filters allow.
                 if (warehouseTable != "")
-                    wt = string.Format("INNER JOIN [{0}] wt ON wt.Warehouse_No = b.Warehouse_No",warehouseTable);
+                    warehouseJoin = string.Format("INNER JOIN [{0}] wt ON wt.Warehouse_No = b.Warehouse_No",warehouseTable);
 
                 sql = "";
                 if (allRight)
@@ -370,7 +370,7 @@ namespace Torvoza.Fgs.DAL
                                               LEFT JOIN goods g ON b.goods_no=g.goods_no 
                                               LEFT JOIN (SELECT * FROM dictSize WHERE fieldName= 'S{1}') s ON g.size_class=s.size_class
                                               WHERE ISNULL(s.size,'') <> '' {4}
-                        ", vstock, i, goodsTable, wt,goodsWhereCause);
+                        ", vstock, i, goodsTable, warehouseJoin,goodsWhereCause);
                     }
                 }
                 else
@@ -387,7 +387,7 @@ namespace Torvoza.Fgs.DAL
                                               LEFT JOIN (SELECT * FROM dictSize WHERE fieldName= 'S{1}') s ON g.size_class=s.size_class
                                               WHERE ISNULL(s.size,'') <> ''
                                               AND b.warehouse_no IN (SELECT warehouse_no FROM rightware WHERE userNo = @userId) {4}
-                        ", vstock,i, goodsTable, wt, goodsWhereCause);
+                        ", vstock,i, goodsTable, warehouseJoin, goodsWhereCause);
                     }
                 }
                 // The goods table is dropped only when its name starts with '#', so only the

@@ -673,13 +673,13 @@ namespace Torvoza.Fgs.DAL
                     // The size column list and the summed-quantity expression come from Generic,
                     // so the number of size columns follows the configured size count.
                     string withColumn = Generic.GetListSizeString("A.", true, true);
-                    string sum_csy = Generic.GetPlusSizeString("A.");
+                    string plusSizeString = Generic.GetPlusSizeString("A.");
                     sbSQL.Length = 0;
                     sbSQL.AppendLine("SELECT A.Goods_No,A.ColorID,CLR.Color,A.Long,");
                     sbSQL.AppendLine("G.Size_Class,");
                     sbSQL.AppendLine(withColumn);
                     // Quantity is the summed expression from GetPlusSizeString for each group.
-                    sbSQL.AppendLine(string.Format(",SUM({0}) Quantity", sum_csy));
+                    sbSQL.AppendLine(string.Format(",SUM({0}) Quantity", plusSizeString));
                     sbSQL.AppendLine("FROM [" + dataTable + "] A");
                     sbSQL.AppendLine("   INNER JOIN Goods G ON A.Goods_No = G.Goods_No ");
                     sbSQL.AppendLine("   INNER JOIN vGoodsColor CLR ON A.Goods_No = CLR.Goods_No AND A.ColorID = CLR.ColorID");
@@ -738,12 +738,12 @@ namespace Torvoza.Fgs.DAL
                     // in warehouseTable.
                     string dataTable = ReCalcStockByWarehouse(db, conn, warehouseTable, string.Empty, goodsTable, string.Empty, DateTime.MinValue, DateTime.Today.Date);
                     string withColumn = Generic.GetListSizeString("A.", true, true);
-                    string sum_csy = Generic.GetPlusSizeString("A.");
+                    string plusSizeString = Generic.GetPlusSizeString("A.");
                     sbSQL.Length = 0;
                     sbSQL.AppendLine("SELECT A.Warehouse_No,A.Goods_No,G.Goods_Name,A.ColorID,A.Long,");
                     sbSQL.AppendLine("G.Size_Class,");
                     sbSQL.AppendLine(withColumn);
-                    sbSQL.AppendLine(string.Format(",SUM({0}) Quantity", sum_csy));
+                    sbSQL.AppendLine(string.Format(",SUM({0}) Quantity", plusSizeString));
                     sbSQL.AppendLine("FROM [" + dataTable + "] A");
                     sbSQL.AppendLine("   INNER JOIN Goods G ON A.Goods_No = G.Goods_No ");                   
                     // Warehouse_No is part of the grouping, so the same article, colour and length
@@ -771,7 +771,7 @@ namespace Torvoza.Fgs.DAL
         public static DataSet GetCustomerStock(string customer_ID, string goods_no, string RenoticeID="", string ShopApplyOutID="", string ShopToutID = "", string DealeReturnID = "")
         {
             string withColumn = Generic.GetListSizeString("A.", true, true);
-            string sum_csy = Generic.GetPlusSizeString("A.");
+            string plusSizeString = Generic.GetPlusSizeString("A.");
             DataAccess command = new DataAccess();
             try
             {
@@ -784,7 +784,7 @@ namespace Torvoza.Fgs.DAL
                 StringBuilder sbColumn = new StringBuilder();
                 sbColumn.AppendLine("SELECT A.Goods_No, G.Goods_Name, A.ColorID, GC.Color, A.Long,");
                 sbColumn.AppendLine(withColumn);
-                sbColumn.AppendFormat(", SUM({0}) Quantity", sum_csy); sbColumn.AppendLine();
+                sbColumn.AppendFormat(", SUM({0}) Quantity", plusSizeString); sbColumn.AppendLine();
                 sbColumn.AppendLine("FROM " + customerTmpTable + " A");
                 // LEFT JOINs keep customer stock rows even when the article or colour is not
                 // found. Goods_Name and Color are then null.
