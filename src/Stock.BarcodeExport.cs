@@ -320,7 +320,6 @@ namespace Torvoza.Fgs.DAL
                 cmd.Connection = conn;
                 cmd.ExecuteNonQuery();
 
-                string customerTable=Core.DatabaseService.NewTempTableName();
                 #endregion
 
                 #region STEP2:提取店铺

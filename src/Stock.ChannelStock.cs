@@ -707,7 +707,6 @@ namespace Torvoza.Fgs.DAL
                 #endregion
 
                 #region 填充仓库
-                string whTable = DatabaseService.NewTempTableName();
                 string fromDtName = string.Empty, goodsDtName = string.Empty;
 
                 if (dsWarehouse != null && dsWarehouse.Tables.Count > 0)

@@ -42,7 +42,6 @@ namespace Torvoza.Fgs.DAL
                 // same connection to see it. The finally block closes the connection and resets
                 // the flag.
                 da.ManualConnection = true;
-                string tempGoods = string.Empty;
                 // An empty goods table name and a single goods_no limit the recalculation to this
                 // customer and this goods number. DateTime.MinValue is passed for both date
                 // arguments.

@@ -725,7 +725,6 @@ namespace Torvoza.Fgs.DAL
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                StringBuilder sb = new StringBuilder();
                 // The first table of dsDetail must have Goods_No, ColorID, Long, Size and Quantity
                 // columns, because the SQL below reads these names from the copied table.
                 string dataTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dsDetail.Tables[0]);

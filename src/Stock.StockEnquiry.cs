@@ -593,8 +593,6 @@ namespace Torvoza.Fgs.DAL
                     if (CalcUsableStockByWarehouse)
                     {
                         //根据值 计算出库存数据
-                        string usableTableNameTemp = DatabaseService.NewTempTableName();
-
                         string usableTableName = GetUsableStockTable(db, conn, string.Empty, tableOfWarehouseScope, string.Empty, tableOfGoodsInfoA);
                         // The same brand restriction as the other stock queries: goods of brands
                         // not listed for the user in RightBrand are dropped.

@@ -267,8 +267,6 @@ namespace Torvoza.Fgs.DAL
         public static System.Data.DataSet GetUsableStock(string userNo, string warehouse_No, System.Data.DataSet dsWarehouse,
         string goods_No, System.Data.DataSet dsGoods, string sortingID, string applyOutID, string wareLoadOutID, string puRenoticeID, string registerKey, string deliveryId,string puReturnId)
         {
-            StringBuilder comamndText = new System.Text.StringBuilder();
-            Database db = DatabaseService.NewDatabase();
             DataAccess command = new DataAccess();
             try
             {
@@ -456,7 +454,6 @@ namespace Torvoza.Fgs.DAL
             // This sets how many size columns, S1 to Sn, are listed in the SQL built below.
             int maxSizeCount = Generic.GetMaxSizeCount();
             System.Text.StringBuilder sbColumn = new System.Text.StringBuilder();
-            System.Text.StringBuilder sbSQL = new System.Text.StringBuilder();
 
             DataAccess command = new DataAccess();
             try
@@ -665,7 +662,6 @@ namespace Torvoza.Fgs.DAL
                     conn.Open();
 
                     string goodsTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtGoods);
-                    bool flag = true;
                     // The stock of the given warehouse is recalculated over every movement from
                     // DateTime.MinValue up to today. The method returns the name of the result
                     // table.
@@ -733,7 +729,6 @@ namespace Torvoza.Fgs.DAL
                     {
                         warehouseTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtWarehouse);
                     }
-                    bool flag = true;
                     // Stock is recalculated from DateTime.MinValue up to today for every warehouse
                     // in warehouseTable.
                     string dataTable = ReCalcStockByWarehouse(db, conn, warehouseTable, string.Empty, goodsTable, string.Empty, DateTime.MinValue, DateTime.Today.Date);
@@ -776,7 +771,6 @@ namespace Torvoza.Fgs.DAL
             try
             {
                 command.ManualConnection = true;
-                string dataTable = string.Empty;
                 
                 // Customer stock is recalculated up to the current moment, not up to midnight. The
                 // document IDs are passed on to the recalculation.
