@@ -6,7 +6,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 16 to 18: the all-brand right, channel stock, barcode stock exports.
+    /// The all-brand right, channel stock, barcode stock exports.
     /// </summary>
     public class ChannelAndExportTests : StockTestBase
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 4 to 6: shop and customer stock, warehouse stock, stock recalculated into a temp table.
+    /// Shop and customer stock, warehouse stock, stock recalculated into a temp table.
     /// </summary>
     public class CustomerAndWarehouseStockTests : StockTestBase
     {

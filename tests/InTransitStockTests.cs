@@ -7,7 +7,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 7 to 9: in-transit stock snapshots, in-transit bills, negative shop stock.
+    /// In-transit stock snapshots, in-transit bills, negative shop stock.
     /// </summary>
     public class InTransitStockTests : StockTestBase
     {

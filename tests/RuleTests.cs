@@ -10,7 +10,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on.
+    /// The rules that the stock queries rest on.
     /// </summary>
     public class RuleTests : StockTestBase
     {

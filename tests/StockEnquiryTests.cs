@@ -7,7 +7,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 13 to 15: stock enquiry by condition IDs, the interface stock query, O2O customer stock.
+    /// Stock enquiry by condition IDs, the interface stock query, O2O customer stock.
     /// </summary>
     public class StockEnquiryTests : StockTestBase
     {

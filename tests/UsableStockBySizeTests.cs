@@ -8,7 +8,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 10 to 12: warehouse usable stock by size, customer usable stock, warehouse stock with a
+    /// Warehouse usable stock by size, customer usable stock, warehouse stock with a
     /// customer's prices.
     /// </summary>
     public class UsableStockBySizeTests : StockTestBase

@@ -6,7 +6,7 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: usable warehouse stock, usable stock with unfinished futures, size-assortment stock.
+    /// Usable warehouse stock, usable stock with unfinished futures, size-assortment stock.
     /// </summary>
     public class UsableStockTests : StockTestBase
     {
