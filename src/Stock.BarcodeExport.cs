@@ -24,7 +24,7 @@ namespace Torvoza.Fgs.DAL
             // Maps a lower-cased requested column name to the SQL text used against the all-data
             // temp table. Only names present here reach the query, and unknown names are silently
             // dropped.
-            Dictionary<string, string> dictFiedls = new Dictionary<string, string>();
+            Dictionary<string, string> dictFields = new Dictionary<string, string>();
 
             foreach (DataRow dr in dsData.Tables["OutItem"].Rows)
             {
@@ -34,99 +34,99 @@ namespace Torvoza.Fgs.DAL
                 selectFields.Add(field);
             }
 
-            dictFiedls.Add("goods_no", "Goods_No");
-            dictFiedls.Add("goods_name", "Goods_Name");
-            dictFiedls.Add("colorid", "ColorID");
-            dictFiedls.Add("color", "Color");
-            dictFiedls.Add("colorgroup", "ColorGroup");
-            dictFiedls.Add("sizeindex", "SizeIndex");
-            dictFiedls.Add("size", "Size");
-            dictFiedls.Add("long", "Long");
-            dictFiedls.Add("unitprice", "UnitPrice");
-            dictFiedls.Add("dpprice2", "DpPrice2");
-            dictFiedls.Add("dpprice3", "DpPrice3");
-            dictFiedls.Add("dpprice4", "DpPrice4");
-            dictFiedls.Add("dpprice5", "DpPrice5");
-            dictFiedls.Add("dpprice6", "DpPrice6");
-            dictFiedls.Add("dpprice7", "DpPrice7");
-            dictFiedls.Add("dpprice8", "DpPrice8");
-            dictFiedls.Add("dpprice9", "DpPrice9");
-            dictFiedls.Add("dpprice10", "DpPrice10");
-            dictFiedls.Add("dpprice11", "DpPrice11");
-            dictFiedls.Add("dpprice12", "DpPrice12");
-            dictFiedls.Add("brand", "Brand");
-            dictFiedls.Add("category", "Category");
-            dictFiedls.Add("range", "Range");
+            dictFields.Add("goods_no", "Goods_No");
+            dictFields.Add("goods_name", "Goods_Name");
+            dictFields.Add("colorid", "ColorID");
+            dictFields.Add("color", "Color");
+            dictFields.Add("colorgroup", "ColorGroup");
+            dictFields.Add("sizeindex", "SizeIndex");
+            dictFields.Add("size", "Size");
+            dictFields.Add("long", "Long");
+            dictFields.Add("unitprice", "UnitPrice");
+            dictFields.Add("dpprice2", "DpPrice2");
+            dictFields.Add("dpprice3", "DpPrice3");
+            dictFields.Add("dpprice4", "DpPrice4");
+            dictFields.Add("dpprice5", "DpPrice5");
+            dictFields.Add("dpprice6", "DpPrice6");
+            dictFields.Add("dpprice7", "DpPrice7");
+            dictFields.Add("dpprice8", "DpPrice8");
+            dictFields.Add("dpprice9", "DpPrice9");
+            dictFields.Add("dpprice10", "DpPrice10");
+            dictFields.Add("dpprice11", "DpPrice11");
+            dictFields.Add("dpprice12", "DpPrice12");
+            dictFields.Add("brand", "Brand");
+            dictFields.Add("category", "Category");
+            dictFields.Add("range", "Range");
             // Year is bracketed because it is also a SQL function name. Each value is pasted
             // directly into the final SELECT and GROUP BY.
-            dictFiedls.Add("year", "[Year]");
-            dictFiedls.Add("season", "Season");
-            dictFiedls.Add("pattern", "Pattern");
-            dictFiedls.Add("item", "Item");
-            dictFiedls.Add("sex", "Sex");
-            dictFiedls.Add("unit", "Unit");
-            dictFiedls.Add("producingarea", "ProducingArea");
-            dictFiedls.Add("executestandard", "Executestandard");
-            dictFiedls.Add("material", "Material");
-            dictFiedls.Add("material1", "Material1");
-            dictFiedls.Add("material2", "Material2");
-            dictFiedls.Add("material3", "Material3");
-            dictFiedls.Add("insidematerial", "InsideMaterial");
-            dictFiedls.Add("fillmaterial", "FillMaterial");
-            dictFiedls.Add("newold", "NewOld");
-            dictFiedls.Add("supply_no", "Supply_No");
-            dictFiedls.Add("supply_abv", "Supply_Abv");
-            dictFiedls.Add("helpremember", "HelpRemember");
-            dictFiedls.Add("reserve1", "Reserve1");
-            dictFiedls.Add("reserve2", "Reserve2");
-            dictFiedls.Add("reserve3", "Reserve3");
-            dictFiedls.Add("reserve4", "Reserve4");
-            dictFiedls.Add("authorisation", "Authorisation");
-            dictFiedls.Add("goodsremark", "GoodsRemark");
-            dictFiedls.Add("manufacturer", "Manufacturer");
-            dictFiedls.Add("qiprice", "QiPrice");
-            dictFiedls.Add("buprice", "BuPrice");
-            dictFiedls.Add("puprice", "PuPrice");
-            dictFiedls.Add("maiprice", "MaiPrice");
-            dictFiedls.Add("toplife", "Toplife");
-            dictFiedls.Add("shoeflower", "ShoeFlower");
-            dictFiedls.Add("textlelabel", "TextleLabel");
-            dictFiedls.Add("pack", "Pack");
-            dictFiedls.Add("block", "Block");
-            dictFiedls.Add("machiningtechnics", "MachiningTechnics");
-            dictFiedls.Add("heel", "Heel");
-            dictFiedls.Add("heelhigh", "HeelHigh");
-            dictFiedls.Add("canisterhigh", "CanisterHigh");
-            dictFiedls.Add("category2", "Category2");
-            dictFiedls.Add("returncycle", "ReturnCycle");
-            dictFiedls.Add("backcycle", "BackCycle");
-            dictFiedls.Add("definition1", "Definition1");
-            dictFiedls.Add("definition2", "Definition2");
-            dictFiedls.Add("definition3", "Definition3");
-            dictFiedls.Add("definition4", "Definition4");
-            dictFiedls.Add("definition5", "Definition5");
-            dictFiedls.Add("definition6", "Definition6");
-            dictFiedls.Add("definition7", "Definition7");
-            dictFiedls.Add("definition8", "Definition8");
-            dictFiedls.Add("picture1", "Picture");
-            dictFiedls.Add("picture2", "Picture2");
-            dictFiedls.Add("picture3", "Picture3");
-            dictFiedls.Add("goodsdate", "GoodsDate");
-            dictFiedls.Add("estimateddeliverydate", "EstimatedDeliveryDate");
-            dictFiedls.Add("designer", "Designer");
-            dictFiedls.Add("property", "Property");
-            dictFiedls.Add("xingzhi", "XingZhi");
-            dictFiedls.Add("dppart", "DpPart");
-            dictFiedls.Add("safecategory", "SafeCategory");
-            dictFiedls.Add("customerdpprice", "CustomerDpPrice");
-            dictFiedls.Add("customerunitprice", "CustomerUnitPrice");
-            dictFiedls.Add("barcode", "Barcode");
+            dictFields.Add("year", "[Year]");
+            dictFields.Add("season", "Season");
+            dictFields.Add("pattern", "Pattern");
+            dictFields.Add("item", "Item");
+            dictFields.Add("sex", "Sex");
+            dictFields.Add("unit", "Unit");
+            dictFields.Add("producingarea", "ProducingArea");
+            dictFields.Add("executestandard", "Executestandard");
+            dictFields.Add("material", "Material");
+            dictFields.Add("material1", "Material1");
+            dictFields.Add("material2", "Material2");
+            dictFields.Add("material3", "Material3");
+            dictFields.Add("insidematerial", "InsideMaterial");
+            dictFields.Add("fillmaterial", "FillMaterial");
+            dictFields.Add("newold", "NewOld");
+            dictFields.Add("supply_no", "Supply_No");
+            dictFields.Add("supply_abv", "Supply_Abv");
+            dictFields.Add("helpremember", "HelpRemember");
+            dictFields.Add("reserve1", "Reserve1");
+            dictFields.Add("reserve2", "Reserve2");
+            dictFields.Add("reserve3", "Reserve3");
+            dictFields.Add("reserve4", "Reserve4");
+            dictFields.Add("authorisation", "Authorisation");
+            dictFields.Add("goodsremark", "GoodsRemark");
+            dictFields.Add("manufacturer", "Manufacturer");
+            dictFields.Add("qiprice", "QiPrice");
+            dictFields.Add("buprice", "BuPrice");
+            dictFields.Add("puprice", "PuPrice");
+            dictFields.Add("maiprice", "MaiPrice");
+            dictFields.Add("toplife", "Toplife");
+            dictFields.Add("shoeflower", "ShoeFlower");
+            dictFields.Add("textlelabel", "TextleLabel");
+            dictFields.Add("pack", "Pack");
+            dictFields.Add("block", "Block");
+            dictFields.Add("machiningtechnics", "MachiningTechnics");
+            dictFields.Add("heel", "Heel");
+            dictFields.Add("heelhigh", "HeelHigh");
+            dictFields.Add("canisterhigh", "CanisterHigh");
+            dictFields.Add("category2", "Category2");
+            dictFields.Add("returncycle", "ReturnCycle");
+            dictFields.Add("backcycle", "BackCycle");
+            dictFields.Add("definition1", "Definition1");
+            dictFields.Add("definition2", "Definition2");
+            dictFields.Add("definition3", "Definition3");
+            dictFields.Add("definition4", "Definition4");
+            dictFields.Add("definition5", "Definition5");
+            dictFields.Add("definition6", "Definition6");
+            dictFields.Add("definition7", "Definition7");
+            dictFields.Add("definition8", "Definition8");
+            dictFields.Add("picture1", "Picture");
+            dictFields.Add("picture2", "Picture2");
+            dictFields.Add("picture3", "Picture3");
+            dictFields.Add("goodsdate", "GoodsDate");
+            dictFields.Add("estimateddeliverydate", "EstimatedDeliveryDate");
+            dictFields.Add("designer", "Designer");
+            dictFields.Add("property", "Property");
+            dictFields.Add("xingzhi", "XingZhi");
+            dictFields.Add("dppart", "DpPart");
+            dictFields.Add("safecategory", "SafeCategory");
+            dictFields.Add("customerdpprice", "CustomerDpPrice");
+            dictFields.Add("customerunitprice", "CustomerUnitPrice");
+            dictFields.Add("barcode", "Barcode");
             // This is the only value that is an expression rather than a column name. The "SUM("
             // check below relies on that text to keep it out of GROUP BY.
-            dictFiedls.Add("quantity", "SUM(Quantity) As Quantity");
-            dictFiedls.Add("sizetypeid", "SizeTypeID");
-            dictFiedls.Add("sizetype", "SizeType");
-            dictFiedls.Add("size_class", "size_class");
+            dictFields.Add("quantity", "SUM(Quantity) As Quantity");
+            dictFields.Add("sizetypeid", "SizeTypeID");
+            dictFields.Add("sizetype", "SizeType");
+            dictFields.Add("size_class", "size_class");
 
             int sizeMaxCount = Generic.GetMaxSizeCount();
             Database db = DatabaseService.NewDatabase();
@@ -251,15 +251,15 @@ namespace Torvoza.Fgs.DAL
                 groupFieldBuilder.Length = 0;
                 foreach (string field in selectFields)
                 {
-                    if (dictFiedls.ContainsKey(field))
+                    if (dictFields.ContainsKey(field))
                     {
-                        fieldBuilder.AppendFormat(", {0}", dictFiedls[field]);
+                        fieldBuilder.AppendFormat(", {0}", dictFields[field]);
                         // Aggregate expressions are kept out of the GROUP BY. Only "quantity" maps
                         // to one, so choosing quantity sums the stock over whatever other columns
                         // were picked.
-                        if (!dictFiedls[field].ToUpper().Contains("SUM("))
+                        if (!dictFields[field].ToUpper().Contains("SUM("))
                         {
-                            groupFieldBuilder.AppendFormat(", {0}", dictFiedls[field]);
+                            groupFieldBuilder.AppendFormat(", {0}", dictFields[field]);
                         }
                     }
                 }
@@ -267,7 +267,7 @@ namespace Torvoza.Fgs.DAL
 
                 // Substring(1) strips the leading ", " comma left by the loop. It throws
                 // ArgumentOutOfRangeException when no entry in OutItem matches a key in
-                // dictFiedls, so at least one known column must be requested.
+                // dictFields, so at least one known column must be requested.
                 string fieldStr = fieldBuilder.ToString().Substring(1);
                 // The GROUP BY holds every chosen column except the SUM one. If only "quantity" is
                 // chosen, there is no GROUP BY and the one row holds the total.

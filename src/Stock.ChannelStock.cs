@@ -22,9 +22,9 @@ namespace Torvoza.Fgs.DAL
         public static DataSet ReCalcPMStockByWarehouse(string Warehouse_No, string StartDate, string EndDate, DataSet dsGoods, bool OnlyCalcBoxType)
         {
             string GoodsTable = String.Empty;
-            string DataTable = Torvoza.Core.DatabaseService.NewTempTableName();
+            string dataTable = Torvoza.Core.DatabaseService.NewTempTableName();
             DataSet ds = null;
-            StringBuilder tmpSqlStrArray = new StringBuilder();
+            StringBuilder sbSql = new StringBuilder();
 
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
@@ -35,10 +35,10 @@ namespace Torvoza.Fgs.DAL
                 // created on the same open connection before the call.
                 GoodsTable = Torvoza.Core.DatabaseService.DataTableToSqlTmpTable(db, conn, dsGoods.Tables[0]);
 
-                tmpSqlStrArray.Clear();
-                tmpSqlStrArray.Append("p_ReCalcPMStockByWarehouse");
+                sbSql.Clear();
+                sbSql.Append("p_ReCalcPMStockByWarehouse");
 
-                DbCommand cmd = db.GetSqlStringCommand(tmpSqlStrArray.ToString());
+                DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString());
                 cmd.CommandType = CommandType.StoredProcedure;
 
                 db.AddInParameter(cmd, "Warehouse_No", DbType.AnsiString, Warehouse_No);
@@ -47,15 +47,15 @@ namespace Torvoza.Fgs.DAL
                 db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, GoodsTable);
                 // The procedure writes its result into this table name, and the select below reads
                 // it back on the same connection.
-                db.AddInParameter(cmd, "DataTable", DbType.AnsiString, DataTable);
+                db.AddInParameter(cmd, "DataTable", DbType.AnsiString, dataTable);
                 cmd.Connection = conn;
                 cmd.ExecuteNonQuery();
 
-                tmpSqlStrArray.Clear();
-                tmpSqlStrArray.AppendLine("SELECT A. * ");
-                tmpSqlStrArray.AppendFormat("FROM [{0}] A ", DataTable);
+                sbSql.Clear();
+                sbSql.AppendLine("SELECT A. * ");
+                sbSql.AppendFormat("FROM [{0}] A ", dataTable);
 
-                cmd = db.GetSqlStringCommand(tmpSqlStrArray.ToString());
+                cmd = db.GetSqlStringCommand(sbSql.ToString());
                 cmd.Connection = conn;
                 ds = db.ExecuteDataSet(cmd);
                 // Callers find the result by this table name.
@@ -72,9 +72,9 @@ namespace Torvoza.Fgs.DAL
         {
 
             string GoodsTable = String.Empty;
-            string DataTable = Torvoza.Core.DatabaseService.NewTempTableName();
+            string dataTable = Torvoza.Core.DatabaseService.NewTempTableName();
             DataSet ds = null;
-            StringBuilder tmpSqlStrArray = new StringBuilder();
+            StringBuilder sbSql = new StringBuilder();
 
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
@@ -93,9 +93,9 @@ namespace Torvoza.Fgs.DAL
                     GoodsTable = Torvoza.Core.DatabaseService.DataTableToSqlTmpTable(db, conn, dsGoods.Tables[0]);
                 }
 
-                tmpSqlStrArray.Clear();
-                tmpSqlStrArray.Append("p_GetPmUsableStock");
-                cmd = db.GetSqlStringCommand(tmpSqlStrArray.ToString());
+                sbSql.Clear();
+                sbSql.Append("p_GetPmUsableStock");
+                cmd = db.GetSqlStringCommand(sbSql.ToString());
                 cmd.CommandType = CommandType.StoredProcedure;
 
                 db.AddInParameter(cmd, "Warehouse_No", DbType.AnsiString, Warehouse_No);
@@ -103,19 +103,19 @@ namespace Torvoza.Fgs.DAL
                 db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, GoodsTable);
                 db.AddInParameter(cmd, "SortingID", DbType.AnsiString, SortingID);
                 db.AddInParameter(cmd, "ApplyOutID", DbType.AnsiString, ApplyOutID);
-                db.AddInParameter(cmd, "DataTable", DbType.AnsiString, DataTable);
+                db.AddInParameter(cmd, "DataTable", DbType.AnsiString, dataTable);
 
                 cmd.Connection = conn;
                 cmd.ExecuteNonQuery();
 
-                tmpSqlStrArray.Clear();
-                tmpSqlStrArray.AppendLine("SELECT a.*,g.Goods_Name,clr.Color,g.Size_Class");
-                tmpSqlStrArray.AppendFormat("FROM [{0}] a", DataTable);
-                tmpSqlStrArray.AppendLine();
-                tmpSqlStrArray.AppendLine("INNER JOIN Goods g ON a.Goods_No=g.Goods_No");
-                tmpSqlStrArray.AppendLine("INNER JOIN vGoodsColor clr ON a.Goods_No=clr.Goods_No AND a.ColorID=clr.ColorID");
+                sbSql.Clear();
+                sbSql.AppendLine("SELECT a.*,g.Goods_Name,clr.Color,g.Size_Class");
+                sbSql.AppendFormat("FROM [{0}] a", dataTable);
+                sbSql.AppendLine();
+                sbSql.AppendLine("INNER JOIN Goods g ON a.Goods_No=g.Goods_No");
+                sbSql.AppendLine("INNER JOIN vGoodsColor clr ON a.Goods_No=clr.Goods_No AND a.ColorID=clr.ColorID");
 
-                cmd = db.GetSqlStringCommand(tmpSqlStrArray.ToString());
+                cmd = db.GetSqlStringCommand(sbSql.ToString());
                 cmd.Connection = conn;
                 ds = db.ExecuteDataSet(cmd);
 
